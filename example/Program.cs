@@ -88,6 +88,7 @@ namespace ROPlanesPlusExample
             host.Run(5f);
             Console.WriteLine("Feathered: {0}, pitch {1:F1} deg, prop {2:F0} rpm", prop.isFeathered,
                 prop.CurrentLiveState.bladePitchDeg, prop.CurrentLiveState.propRPM);
+            if (aje) PrintAJE(eng);
 
             var pm = pylon.FindModuleImplementing<ModuleROPPLaunchPylon>();
             Console.WriteLine("Pylon releases: " + string.Join(", ", pm.ReleasedParts().Select(p => p.partName + "#" + p.persistentId)));
@@ -102,6 +103,10 @@ namespace ROPlanesPlusExample
             Type t = eng.GetType();
             string[] names = { "power", "displacement", "gearratio", "BSFC", "propName", "propDiam", "CtTweak", "CpTweak", "propRPM", "brakeShaftPower" };
             Console.WriteLine("AJE " + t.Name + ": " + string.Join(", ", names.Select(n => n + "=" + t.GetField(n)?.GetValue(eng))));
+            if (eng is ModuleEnginesAJEPropeller a && a.solverProp != null)
+                Console.WriteLine("AJE CreateEngine x{0}; SetTweaks({1}); solver {2:F0} rpm, prop {3:F0} rpm, Feathered {4}",
+                    a.createEngineCalls, a.solverProp.tweaks == null ? "not called" : string.Join(", ", a.solverProp.tweaks.Select(v => v.ToString("0.###"))),
+                    a.solverProp.propRPM, a.solverProp.propJSB.RPM, a.solverProp.propJSB.Feathered);
         }
 
         private static int Vertices(Part part, string transform) =>
