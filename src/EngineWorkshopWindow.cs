@@ -129,6 +129,7 @@ namespace ROPlanesPlus
             _start = Measure(m);
             _pending = false;
             _changeText = "";
+            _lastLabel = "";
             _engines = ShipEngines();
             _enginesTimer = 0.5f;
         }

@@ -304,6 +304,22 @@ namespace ROPlanesPlus.Tests
         }
 
         [Fact]
+        public void SwitchingEnginesStartsAFreshChangeEvenOnTheSameControl()
+        {
+            using var host = new KspHost(true);
+            Part[] parts = Open(host, 2);
+            Engine(parts[1]).selectedPreset = "R4360";
+            host.Frame(30);
+            host.Click("Engine", "Engine type, cylinders, power and supercharger.");
+            host.Click("-", SpeedTip);
+            host.Click(">", "Next engine on this craft.");
+            host.Click("-", SpeedTip);
+            host.Frame(10);
+
+            Assert.Contains("<color=#ff8a7a>2% less power</color>", LastChange());
+        }
+
+        [Fact]
         public void CareerLocksTurbopropCardsUntilTheirTechIsResearched()
         {
             using var host = new KspHost(true);
