@@ -47,8 +47,8 @@ namespace ROPlanesPlusExample
             KspHost.PressEvent(engine, "OpenWorkshopEvent");
             host.Frame(2);
             Console.WriteLine("--- Engine Workshop");
-            foreach (GUIItem item in GUI.Items.Where(i => i.text.Length > 0).Take(40))
-                Console.WriteLine("  " + item);
+            foreach (GUIItem item in GUI.Items.Where(i => i.text.Length > 0).Take(30))
+                Console.WriteLine("  " + item.ToString().Replace("\n", " / "));
 
             var pm = pylon.FindModuleImplementing<ModuleROPPLaunchPylon>();
             Console.WriteLine("Pylon: mass {0}, release node at {1}", pm.massDisplay, pylon.FindAttachNode("release").position);
