@@ -268,8 +268,6 @@ public class ConfigNode
         return node;
     }
 
-    public bool HasValue(string key) => GetValue(key) != null;
-
     public string GetValue(string key)
     {
         foreach (var kv in values)

@@ -439,7 +439,6 @@ public class ModuleEngines : PartModule
     [KSPField] public float minThrust;
     [KSPField] public float maxFuelFlow;
     [KSPField] public float minFuelFlow;
-    [KSPField] public string thrustVectorTransformName = "thrustTransform";
     public FloatCurve atmosphereCurve = new FloatCurve();
     public List<Propellant> propellants = new List<Propellant>();
     public bool EngineIgnited;

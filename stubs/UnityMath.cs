@@ -55,14 +55,6 @@ namespace UnityEngine
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
-
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -129,46 +121,11 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
             if (n <= 0f) return identity;
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
-        }
-
-        // Degrees in [0, 360); inverse of Euler (R = Ry * Rx * Rz).
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                double n = x * x + y * y + z * z + w * w;
-                double s = n > 0 ? 2.0 / n : 0;
-                double m00 = 1 - s * (y * y + z * z), m02 = s * (x * z + w * y);
-                double m10 = s * (x * y + w * z), m11 = 1 - s * (x * x + z * z), m12 = s * (y * z - w * x);
-                double m20 = s * (x * z - w * y), m22 = 1 - s * (x * x + y * y);
-                double sx = Math.Clamp(-m12, -1.0, 1.0);
-                double ax = Math.Asin(sx), ay, az;
-                if (Math.Abs(sx) < 0.99999)
-                {
-                    ay = Math.Atan2(m02, m22);
-                    az = Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    ay = Math.Atan2(-m20, m00);
-                    az = 0;
-                }
-                return new Vector3(Wrap(ax), Wrap(ay), Wrap(az));
-            }
-        }
-
-        private static float Wrap(double rad)
-        {
-            double d = rad * (180.0 / Math.PI) % 360.0;
-            if (d < 0) d += 360.0;
-            return d >= 360.0 ? 0f : (float)d;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
@@ -228,15 +185,12 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = (float)(Math.PI / 180.0);
-        public const float Rad2Deg = (float)(180.0 / Math.PI);
-        public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
         public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
 
@@ -251,14 +205,10 @@ namespace UnityEngine
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Asin(float f) => (float)Math.Asin(f);
         public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float f) => (float)Math.Exp(f);
-        public static float Log(float f) => (float)Math.Log(f);
         public static float Log10(float f) => (float)Math.Log10(f);
 
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -274,16 +224,6 @@ namespace UnityEngine
         }
 
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-        public static float SmoothStep(float from, float to, float t)
-        {
-            t = Clamp01(t);
-            t = t * t * (3f - 2f * t);
-            return from + (to - from) * t;
-        }
-
-        public static bool Approximately(float a, float b) =>
-            Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
     }
 
     public struct Color
@@ -297,10 +237,7 @@ namespace UnityEngine
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -312,12 +249,6 @@ namespace UnityEngine
             return dr * dr + dg * dg + db * db + da * da < 1e-10f;
         }
         public static bool operator !=(Color x, Color y) => !(x == y);
-
-        public static Color Lerp(Color x, Color y, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-        }
 
         public override bool Equals(object obj) =>
             obj is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
@@ -451,49 +382,6 @@ namespace UnityEngine
         {
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            var ck = colorKeys;
-            if (ck != null && ck.Length > 0)
-            {
-                var keys = (GradientColorKey[])ck.Clone();
-                Array.Sort(keys, (p, q) => p.time.CompareTo(q.time));
-                c = keys[0].color;
-                if (time >= keys[keys.Length - 1].time) c = keys[keys.Length - 1].color;
-                else
-                    for (int i = 0; i < keys.Length - 1; i++)
-                        if (time >= keys[i].time && time < keys[i + 1].time)
-                        {
-                            float span = keys[i + 1].time - keys[i].time;
-                            float u = span > 0f ? (time - keys[i].time) / span : 0f;
-                            c = Color.Lerp(keys[i].color, keys[i + 1].color, u);
-                            break;
-                        }
-            }
-
-            float alpha = 1f;
-            var ak = alphaKeys;
-            if (ak != null && ak.Length > 0)
-            {
-                var keys = (GradientAlphaKey[])ak.Clone();
-                Array.Sort(keys, (p, q) => p.time.CompareTo(q.time));
-                alpha = keys[0].alpha;
-                if (time >= keys[keys.Length - 1].time) alpha = keys[keys.Length - 1].alpha;
-                else
-                    for (int i = 0; i < keys.Length - 1; i++)
-                        if (time >= keys[i].time && time < keys[i + 1].time)
-                        {
-                            float span = keys[i + 1].time - keys[i].time;
-                            float u = span > 0f ? (time - keys[i].time) / span : 0f;
-                            alpha = Mathf.Lerp(keys[i].alpha, keys[i + 1].alpha, u);
-                            break;
-                        }
-            }
-
-            return new Color(c.r, c.g, c.b, alpha);
         }
     }
 
