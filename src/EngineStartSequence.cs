@@ -87,7 +87,7 @@ namespace ROPlanesPlus
             }
             else
             {
-                bool inline6 = m.architectureIndex == 0;
+                bool inline6 = m.architectureIndex == 1;
                 float idleRef = inline6 ? 620f : 700f;
                 float crankRef = Mathf.Lerp(190f, 110f, sizeK);
                 // Idle and crank references are crankshaft speeds, converted to propeller RPM

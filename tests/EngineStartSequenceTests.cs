@@ -65,6 +65,21 @@ namespace ROPlanesPlus.Tests
         }
 
         [Theory]
+        [InlineData("R2800", 700f)]
+        [InlineData("Merlin66", 620f)]
+        public void PistonIdlesAtItsLayoutsCrankshaftSpeed(string preset, float crankIdle)
+        {
+            using var host = new KspHost(false);
+            var m = host.BuildPart("ROPP_ProceduralPropeller").FindModuleImplementing<ModuleProceduralPropeller>();
+            m.selectedPreset = preset;
+            host.StartParts();
+            var seq = new EngineStartSequence();
+            seq.Configure(m, m.CurrentMetrics);
+
+            Assert.Equal(crankIdle, seq.IdlePropRPM / seq.GearRatio, 1);
+        }
+
+        [Theory]
         [InlineData(1.7f, EnginePhase.Cranking)]
         [InlineData(1.9f, EnginePhase.Catching)]
         public void WindmillingPistonAboveCrankSpeedSkipsCranking(float crankMultiple, EnginePhase phase)
