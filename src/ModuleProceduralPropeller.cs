@@ -1773,7 +1773,8 @@ namespace ROPlanesPlus
 
             // The disc adds a slow 50 degrees-per-second drift to the counter-rotation. Front and
             // rear drift in opposite directions.
-            _discSlowAngle = Mathf.Repeat(_discSlowAngle + 50f * dt, 360f);
+            if (front)
+                _discSlowAngle = Mathf.Repeat(_discSlowAngle + 50f * dt, 360f);
             float drift = (front ? _discSlowAngle : -_discSlowAngle) * SpinSign;
             tr.localRotation = Quaternion.Euler(0f, counterAngle + drift, 0f);
             if (mat == null)
