@@ -189,6 +189,19 @@ public class BaseList<T> : IEnumerable<T> where T : class
 
     internal void Add(T item) => items.Add(item);
 
+    protected const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+    /// <summary>Adds one item for each member that carries the attribute.</summary>
+    protected void AddMarked<TAttribute>(IEnumerable<MemberInfo> members, Func<MemberInfo, TAttribute, T> make)
+        where TAttribute : Attribute
+    {
+        foreach (MemberInfo mi in members)
+        {
+            TAttribute a = mi.GetCustomAttribute<TAttribute>();
+            if (a != null) Add(make(mi, a));
+        }
+    }
+
     public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -196,38 +209,20 @@ public class BaseList<T> : IEnumerable<T> where T : class
 
 public class BaseFieldList : BaseList<BaseField>
 {
-    internal BaseFieldList(object host) : base(f => f.name)
-    {
-        foreach (FieldInfo fi in host.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-        {
-            KSPField a = fi.GetCustomAttribute<KSPField>();
-            if (a != null) Add(new BaseField(fi, a));
-        }
-    }
+    internal BaseFieldList(object host) : base(f => f.name) =>
+        AddMarked<KSPField>(host.GetType().GetFields(Members), (m, a) => new BaseField((FieldInfo)m, a));
 }
 
 public class BaseEventList : BaseList<BaseEvent>
 {
-    internal BaseEventList(object host) : base(e => e.name)
-    {
-        foreach (MethodInfo mi in host.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-        {
-            KSPEvent a = mi.GetCustomAttribute<KSPEvent>();
-            if (a != null) Add(new BaseEvent(mi, host, a));
-        }
-    }
+    internal BaseEventList(object host) : base(e => e.name) =>
+        AddMarked<KSPEvent>(host.GetType().GetMethods(Members), (m, a) => new BaseEvent((MethodInfo)m, host, a));
 }
 
 public class BaseActionList : BaseList<BaseAction>
 {
-    internal BaseActionList(object host) : base(a => a.name)
-    {
-        foreach (MethodInfo mi in host.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-        {
-            KSPAction a = mi.GetCustomAttribute<KSPAction>();
-            if (a != null) Add(new BaseAction(mi, host, a));
-        }
-    }
+    internal BaseActionList(object host) : base(a => a.name) =>
+        AddMarked<KSPAction>(host.GetType().GetMethods(Members), (m, a) => new BaseAction((MethodInfo)m, host, a));
 }
 
 public class PartModule : MonoBehaviour
