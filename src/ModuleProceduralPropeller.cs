@@ -808,6 +808,10 @@ namespace ROPlanesPlus
                     : null;
                 if (mod == null)
                     continue;
+                // A counterpart edited since its last rebuild is left to its own check, which
+                // carries the edit over to the others.
+                if (!string.Equals(mod.FullSignature(), mod._lastFullSig, StringComparison.Ordinal))
+                    return;
                 // A counterpart on the master's side spins the same way; one across the midpoint
                 // is mirrored.
                 int wanted = SameSideAsMaster(master, other) ? propRotation : 1 - propRotation;

@@ -157,6 +157,18 @@ namespace ROPlanesPlus.Tests
             Assert.Equal(MeshOf(a, "CowlingMesh").bounds.size, MeshOf(b, "CowlingMesh").bounds.size);
             Assert.True(Prop(b).handedPair);
             Assert.Equal(1 - Prop(a).propRotation, Prop(b).propRotation);
+
+            // An edit on the engine that is not the master carries over, whichever engine checks first.
+            Assert.True(b.persistentId > a.persistentId);
+            int edited = 1 - Prop(b).propRotation;
+            Prop(b).propRotation = edited;
+            host.Frame(6);
+            Assert.Equal(edited, Prop(b).propRotation);
+            Assert.Equal(1 - edited, Prop(a).propRotation);
+            Prop(b).handedPair = false;
+            host.Frame(6);
+            Assert.False(Prop(a).handedPair);
+            Assert.Equal(edited, Prop(a).propRotation);
         }
 
         // Job 3: a livery puts its flat-colour texture on the body material.
