@@ -613,6 +613,7 @@ namespace ROPlanesPlus
                 if (!custom)
                 {
                     BeginChange("Custom engine");
+                    _target.FreezeDisplacement();
                     _target.MarkCustom();
                 }
                 _tab = 1;

@@ -98,9 +98,13 @@ namespace ROPlanesPlus.Tests
             ClickCard(host, "Rolls-Royce Merlin 66");
             Assert.Equal("Merlin66", m.selectedPreset);
             Assert.True(Shows("Historical engine  ·  Spitfire LF.IX"));
+            host.Frame(6);
+            float cowl = m.cowlDiameter;
 
             ClickCard(host, "Build your own engine");
+            host.Frame(6);
             Assert.Equal("Custom", m.selectedPreset);
+            Assert.Equal(cowl, m.cowlDiameter); // the historical engine is the starting point
             Assert.True(Shows("ENGINE SPEED"));
             float rpm = m.maxEngineRPM;
             host.Click("-", SpeedTip);
