@@ -398,8 +398,9 @@ namespace ROPlanesPlus
                     attachWorld = other.transform.TransformPoint(other.srfAttachNode.position);
 
                 // Below mid-height means local z greater than half the height, since the mount
-                // face is at z = 0 and the release face at z = height.
-                return part.transform.InverseTransformPoint(attachWorld).z > 0.5f * pylonHeight;
+                // face is at z = 0 and the release face at z = height. The face as last built is
+                // used, so a part is still judged where it sits while a new height moves it.
+                return part.transform.InverseTransformPoint(attachWorld).z > 0.5f * _releasePoint.z;
             }
 
             return false;

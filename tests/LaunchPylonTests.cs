@@ -23,11 +23,13 @@ namespace ROPlanesPlus.Tests
             using var host = new KspHost(true);
             Part pylon = host.BuildPart("ROPP_LaunchPylon");
             Part drone = host.BuildPart("ROPP_ProceduralPropeller");
+            Part onHookFace = host.BuildPart("ROPP_LaunchPylon");
             host.Attach(drone, "top", pylon, "release");
+            host.SurfaceAttach(onHookFace, pylon, new Vector3(0.2f, 0f, 0.55f));
             host.StartParts();
             host.Frame();
             ModuleROPPLaunchPylon pm = Pylon(pylon);
-            Vector3 droneAt = drone.transform.position;
+            Vector3 droneAt = drone.transform.position, hookFaceAt = onHookFace.transform.position;
             int colliderVerts = Collider(pylon).vertexCount;
             int bodyVerts = MeshOf(pylon, "pylonBody").vertexCount;
             float mass = host.PartMass(pylon);
@@ -48,6 +50,7 @@ namespace ROPlanesPlus.Tests
             Vector3 moved = drone.transform.position - droneAt;
             Assert.Equal(-0.712f, moved.y, 4);
             Assert.Equal(0.7f, moved.z, 4);
+            Assert.Equal(0f, (onHookFace.transform.position - hookFaceAt - moved).magnitude, 4); // height more than doubled in one step
             Vector3[] body = MeshOf(pylon, "pylonBody").vertices;
             Assert.NotEqual(bodyVerts, body.Length);
             Assert.Equal(1.25f, body.Max(v => v.z), 4);
