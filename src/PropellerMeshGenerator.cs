@@ -175,7 +175,7 @@ namespace ROPlanesPlus
 
             // Theta = 0 lies on -Z and the angle runs toward +X. Many other rings here use the
             // same (sin, -cos) convention so their seams line up.
-            return new Vector3(rZ * st, y, -rX * ct + zShift);
+            return new Vector3(rX * st, y, -rZ * ct + zShift);
         }
 
         /// <summary>All procedural visuals; outputs the hub-disc plane Y values and the axis node positions.</summary>
@@ -936,7 +936,7 @@ namespace ROPlanesPlus
                     deformedRootPos = deformedPos;
                     previousTorsion = torsionScale;
 
-                    float jagOffset = 0f;
+                    float jagOffset = 0f, seamJag = 0f;
                     float spanU = Mathf.Lerp(0.02f, 0.69f, tt);
                     for (int n = 0; n <= segs; n++)
                     {
@@ -948,10 +948,11 @@ namespace ROPlanesPlus
                         Vector3 secPt = flapAxis * x2 + Vector3.up * y2;
 
                         // Each tip vertex except the duplicated seam gets its own random span
-                        // offset, giving a jagged break. The seam vertex reuses the previous
-                        // offset.
-                        if (rnd != null && i == usedSpan && damageSweep > 0f && n < segs)
-                            jagOffset = yPropR * damageSweep * ((float)rnd.NextDouble() * 2f - 1f);
+                        // offset, giving a jagged break. The seam vertex reuses the first
+                        // vertex's offset, so the tip closes.
+                        if (rnd != null && i == usedSpan && damageSweep > 0f)
+                            jagOffset = n < segs ? yPropR * damageSweep * ((float)rnd.NextDouble() * 2f - 1f) : seamJag;
+                        if (n == 0) seamJag = jagOffset;
                         Vector3 p = deformedPos + torsion * (secPt + rollAxis * jagOffset);
 
                         float nx = Mathf.Cos(ph) * 0.25f;
