@@ -44,6 +44,10 @@ namespace ROPlanesPlus
             {
                 return fallback;
             }
+            catch (ArgumentException)
+            {
+                return fallback;
+            }
         }
 
         public static string ToHex(Color32 c)
