@@ -182,6 +182,14 @@ namespace ROPlanesPlus
         private Mesh OwnMesh(string transformName, out MeshFilter mf) =>
             OwnMesh(this.part.FindModelTransform(transformName), out mf);
 
+        // The meshes made for this part are destroyed with it, since nothing else frees them.
+        public void OnDestroy()
+        {
+            if (_bodyMesh != null) UnityEngine.Object.Destroy(_bodyMesh);
+            if (_hooksMesh != null) UnityEngine.Object.Destroy(_hooksMesh);
+            if (_colMesh != null) UnityEngine.Object.Destroy(_colMesh);
+        }
+
         // ------------------------------------------------------------------ rebuild
 
         public void Update()
