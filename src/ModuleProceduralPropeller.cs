@@ -1932,8 +1932,10 @@ namespace ROPlanesPlus
         [KSPEvent(guiActiveEditor = false, guiActive = true, guiName = "Feather Propeller")]
         public void ToggleFeatherEvent()
         {
-            // Feathering cancels WEP and reverse.
+            // Feathering cancels WEP and reverse. A press makes the feather the player's, so a
+            // restart leaves it.
             isFeathered = !isFeathered;
+            autoFeathered = false;
             if (isFeathered)
             {
                 wepEngaged = false;

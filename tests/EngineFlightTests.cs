@@ -250,6 +250,16 @@ namespace ROPlanesPlus.Tests
             KspHost.PressEvent(m.part, "Activate");
             host.Frame();
             Assert.False(m.isFeathered || m.autoFeathered);
+
+            // A feather the player sets again after an automatic one stays through a restart.
+            host.Run(0.5f);
+            Eng(m).Shutdown();
+            host.Run(1.1f);
+            KspHost.PressEvent(m.part, "ToggleFeatherEvent");
+            KspHost.PressEvent(m.part, "ToggleFeatherEvent");
+            KspHost.PressEvent(m.part, "Activate");
+            host.Frame();
+            Assert.True(m.isFeathered);
         }
 
         [Theory]
