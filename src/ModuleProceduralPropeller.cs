@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using KSP;
 using KSP.UI.Screens;
 using UnityEngine;
 

@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using UnityEngine;
-using Debug = UnityEngine.Debug;
-
 namespace ROPlanesPlus
 {
     public enum SpinnerStyle
