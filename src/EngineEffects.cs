@@ -27,7 +27,7 @@ namespace ROPlanesPlus
         {
             // The texture is built once and shared by every instance and both materials. Later
             // calls return the cached copy.
-            if (_softTex != (Texture2D)null) return _softTex;
+            if (_softTex != null) return _softTex;
             _softTex = new Texture2D(64, 64, TextureFormat.RGBA32, true);
             Color32[] px = new Color32[64 * 64];
             for (int y = 0; y < 64; y++)
@@ -67,7 +67,7 @@ namespace ROPlanesPlus
             foreach (string n in exact)
             {
                 Shader s = Shader.Find(n);
-                if (s != (Shader)null) return s;
+                if (s != null) return s;
             }
             string suffix = additive ? "Additive" : "Alpha Blended";
             Shader[] all = Resources.FindObjectsOfTypeAll<Shader>();
@@ -83,7 +83,7 @@ namespace ROPlanesPlus
         static Material MakeMaterial(bool additive)
         {
             Shader sh = FindParticleShader(additive);
-            if (sh == (Shader)null)
+            if (sh == null)
             {
                 UnityEngine.Debug.LogWarning("[ROPlanesPlus] no particle shader found; exhaust effects disabled");
                 return null;
@@ -100,11 +100,11 @@ namespace ROPlanesPlus
         public void Init(Transform portL, Transform portR)
         {
             _portL = portL; _portR = portR;
-            if (_additiveMat == (Material)null) _additiveMat = MakeMaterial(true);
-            if (_alphaMat == (Material)null) _alphaMat = MakeMaterial(false);
+            if (_additiveMat == null) _additiveMat = MakeMaterial(true);
+            if (_alphaMat == null) _alphaMat = MakeMaterial(false);
             // If either material or port is missing, nothing is built. Every public method then
             // returns early through its null checks.
-            if (_additiveMat == (Material)null || _alphaMat == (Material)null || portL == (Transform)null || portR == (Transform)null) return;
+            if (_additiveMat == null || _alphaMat == null || portL == null || portR == null) return;
             _smokeL = MakeSmoke(portL, "ROPP_SmokeL");
             _smokeR = MakeSmoke(portR, "ROPP_SmokeR");
             _puffL = MakePuff(portL, "ROPP_PuffL");
@@ -211,7 +211,7 @@ namespace ROPlanesPlus
 
         static Mesh ShardMesh()
         {
-            if (_shardMesh != (Mesh)null) return _shardMesh;
+            if (_shardMesh != null) return _shardMesh;
             Vector3[] v = {
                 new Vector3(-0.035f, -0.008f, -0.12f), new Vector3( 0.035f, -0.006f, -0.13f),
                 new Vector3( 0.030f, -0.007f,  0.11f), new Vector3(-0.020f, -0.008f,  0.13f),
@@ -233,14 +233,14 @@ namespace ROPlanesPlus
         {
             // This needs a successful Init; otherwise there are no ports or materials to build
             // flames with.
-            if (_portL == (Transform)null || _additiveMat == (Material)null) return;
+            if (_portL == null || _additiveMat == null) return;
             _turboprop = m.IsTurboprop;
             // The scale is relative to a cowl of 1.3. For example, 1.3 gives 1, 0.65 clamps to 0.5
             // and 2.6 clamps to 1.8. It sizes new flames here and smoke on every Tick.
             _scale = Mathf.Clamp(m.cowlDiameter / 1.3f, 0.5f, 1.8f);
             // (Re)build flames at the recorded port points.
             for (int i = 0; i < _flames.Count; i++)
-                if (_flames[i] != (ParticleSystem)null) UnityEngine.Object.Destroy(_flames[i].gameObject);
+                if (_flames[i] != null) UnityEngine.Object.Destroy(_flames[i].gameObject);
             _flames.Clear();
             if (_turboprop) return;
             Vector3[] pts = PropellerMeshGenerator.GetExhaustFlamePoints(m);
@@ -408,7 +408,7 @@ namespace ROPlanesPlus
 
         static void SetRate(ParticleSystem ps, float rate)
         {
-            if (ps == (ParticleSystem)null) return;
+            if (ps == null) return;
             var em = ps.emission;
             em.rateOverTime = Mathf.Max(0f, rate);
         }
@@ -417,7 +417,7 @@ namespace ROPlanesPlus
         {
             // This is null until Init has built everything, so Tick does nothing on a failed
             // setup.
-            if (_smokeL == (ParticleSystem)null) return;
+            if (_smokeL == null) return;
             _sinceStart += dt;
             bool on = running && !packed;
             // The square root softens thin air. For example, a pressure of 0.25 gives 0.5, and
@@ -432,7 +432,7 @@ namespace ROPlanesPlus
             for (int i = 0; i < _flames.Count; i++)
             {
                 ParticleSystem fl = _flames[i];
-                if (fl == (ParticleSystem)null) continue;
+                if (fl == null) continue;
                 SetRate(fl, flameRate);
                 var m = fl.main;
                 m.startSpeed = new ParticleSystem.MinMaxCurve(flameSpeed * 0.6f, flameSpeed);
@@ -464,7 +464,7 @@ namespace ROPlanesPlus
             // The timer resets before the guard, so the warm-up smoke applies even when no puffs
             // are emitted.
             _sinceStart = 0f;
-            if (_puffL == (ParticleSystem)null || _turboprop) return;
+            if (_puffL == null || _turboprop) return;
             // _puffR is built together with _puffL, so checking one covers both.
             _puffL.Emit(18);
             _puffR.Emit(18);
@@ -473,7 +473,7 @@ namespace ROPlanesPlus
 
         public void Cough()
         {
-            if (_puffL == (ParticleSystem)null || _turboprop) return;
+            if (_puffL == null || _turboprop) return;
             _puffL.Emit(6);
             _puffR.Emit(6);
             FlamePop(4);
@@ -482,7 +482,7 @@ namespace ROPlanesPlus
         // A single short flame pop without smoke.
         public void Pop()
         {
-            if (_puffL == (ParticleSystem)null || _turboprop) return;
+            if (_puffL == null || _turboprop) return;
             FlamePop(3);
         }
 
@@ -491,17 +491,17 @@ namespace ROPlanesPlus
             _sinceStart = 0f;
             // There is no turboprop guard here, unlike StartBurst, so light-off puffs show on both
             // engine kinds.
-            if (_puffL == (ParticleSystem)null) return;
+            if (_puffL == null) return;
             _puffL.Emit(7);
             _puffR.Emit(7);
         }
 
         public void Backfire()
         {
-            if (_sparks == (ParticleSystem)null) return;
+            if (_sparks == null) return;
             FlamePop(14);
             _sparks.Emit(30);
-            if (_puffL != (ParticleSystem)null) { _puffL.Emit(5); _puffR.Emit(5); }
+            if (_puffL != null) { _puffL.Emit(5); _puffR.Emit(5); }
         }
 
         // Blade strike: over water a spray and a few shards; on land dirt,
@@ -509,7 +509,7 @@ namespace ROPlanesPlus
         // small exhaust puff on piston engines.
         public void PropStrike(Vector3 hubWorld, Vector3 contactWorld, bool water, bool paved, int blades)
         {
-            if (_sparks == (ParticleSystem)null) return;
+            if (_sparks == null) return;
             Vector3 outward = contactWorld - hubWorld;
             // Below 1 cm the contact is treated as straight below the hub, because LookRotation
             // needs a non-zero direction.
@@ -532,7 +532,7 @@ namespace ROPlanesPlus
                 EmitAt(_debris, contactWorld, rot, Mathf.Clamp(blades * 3, 6, 24));
                 EmitAt(_sparks, contactWorld, rot, paved ? 140 : 40);
             }
-            if (_puffL != (ParticleSystem)null && !_turboprop)
+            if (_puffL != null && !_turboprop)
             {
                 _puffL.Emit(4);
                 _puffR.Emit(4);
@@ -543,7 +543,7 @@ namespace ROPlanesPlus
         // particles keep flying in whatever frame they were created in.
         static void EmitAt(ParticleSystem ps, Vector3 pos, Quaternion rot, int count)
         {
-            if (ps == (ParticleSystem)null || count <= 0) return;
+            if (ps == null || count <= 0) return;
             var tr = ps.transform;
             Vector3 p0 = tr.position;
             Quaternion r0 = tr.rotation;
@@ -561,7 +561,7 @@ namespace ROPlanesPlus
         void FlamePop(int count)
         {
             for (int i = 0; i < _flames.Count; i++)
-                if (_flames[i] != (ParticleSystem)null) _flames[i].Emit(count);
+                if (_flames[i] != null) _flames[i].Emit(count);
         }
 
         public void Destroy()
@@ -569,12 +569,12 @@ namespace ROPlanesPlus
             // Systems are unregistered from the floating origin before their objects go.
             // Object.Destroy only takes effect at the end of the frame.
             for (int i = 0; i < _worldSystems.Count; i++)
-                if (_worldSystems[i] != (ParticleSystem)null) FloatingOrigin.UnregisterParticleSystem(_worldSystems[i]);
+                if (_worldSystems[i] != null) FloatingOrigin.UnregisterParticleSystem(_worldSystems[i]);
             _worldSystems.Clear();
             // This covers flames too, since Child records every object it creates. The static
             // materials, texture and mesh are shared and stay alive.
             for (int i = 0; i < _objects.Count; i++)
-                if (_objects[i] != (GameObject)null) UnityEngine.Object.Destroy(_objects[i]);
+                if (_objects[i] != null) UnityEngine.Object.Destroy(_objects[i]);
             _objects.Clear();
             _flames.Clear();
         }
