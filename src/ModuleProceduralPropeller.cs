@@ -401,7 +401,7 @@ namespace ROPlanesPlus
             // A preset with a stated displacement and a non-zero aspiration index sets the boost
             // first, so the derived litres match that displacement.
             if (freezePreset != null && freezePreset.displacement > 1f
-                && (int)freezeAsp != 0)
+                && freezeAsp != AspirationType.NaturallyAspirated)
             {
                 // The implied boost is power / (5.2e-6 * RPM * displacement), rounded to half an
                 // inHg within the aspiration's range.

@@ -579,7 +579,7 @@ namespace ROPlanesPlus
                     aje.Set("switchAlt", p.switchAlt); aje.Set("turbo", p.turbo);
                     aje.Set("wastegateMP", p.wastegateMP); aje.Set("propName", p.propName);
                     aje.Set("propDiam", p.propDiam);
-                    aje.Set("CtTweak", (double)p.ctTweak); aje.Set("CpTweak", (double)p.cpTweak);
+                    aje.Set("CtTweak", p.ctTweak); aje.Set("CpTweak", p.cpTweak);
                     aje.Set("VolETweak", 1.0);
                     aje.Rebuild();
                 }
