@@ -38,14 +38,14 @@ namespace ROPlanesPlus
         private string _changeText = "";
 
         // Sound preview.
-        private PropellerAudio _prevAudio;
-        private EngineStartSequence _prevSeq;
-        private float _prevTime = -1f;
-        private float _prevRunTime;
-        private float _prevOffTime;
-        private float _prevRPM;
-        private float _prevLoad;
-        private bool _prevIgnition;
+        private PropellerAudio _previewAudio;
+        private EngineStartSequence _previewSeq;
+        private float _previewTime = -1f;
+        private float _previewRunTime;
+        private float _previewOffTime;
+        private float _previewRPM;
+        private float _previewLoad;
+        private bool _previewIgnition;
 
         // Styles and textures.
         private bool _stylesReady;
@@ -98,10 +98,10 @@ namespace ROPlanesPlus
         {
             SetLock(false);
             StopPreview();
-            if (_prevAudio != null)
+            if (_previewAudio != null)
             {
-                _prevAudio.Destroy();
-                _prevAudio = null;
+                _previewAudio.Destroy();
+                _previewAudio = null;
             }
             for (int i = 0; i < _ownedTex.Count; i++)
             {
@@ -502,11 +502,11 @@ namespace ROPlanesPlus
             }
             if (editor)
             {
-                if (GUILayout.Button(new GUIContent(_prevTime >= 0f ? "Stop sound" : "Listen",
+                if (GUILayout.Button(new GUIContent(_previewTime >= 0f ? "Stop sound" : "Listen",
                     "Play this engine starting from cold, idling, running up to full power, throttling back and shutting down."),
                     _sBtn, GUILayout.Width(96f), GUILayout.Height(30f)))
                 {
-                    if (_prevTime >= 0f)
+                    if (_previewTime >= 0f)
                     {
                         StopPreview();
                     }
@@ -897,8 +897,8 @@ namespace ROPlanesPlus
             float litres = PropellerPhysicsEngine.CylinderLitres(t, m.aje);
             // The cylinder size is clamped only for display. The change threshold below skips tiny
             // differences left by rounding the slider to 0.05 L.
-            float shownLitres = Mathf.Clamp(litres, 0.8f, 5f);
-            float newLitres = Slider(shownLitres, 0.8f, 5f, 0.05f, "{0:F2} L each",
+            float shownLitres = Mathf.Clamp(litres, PropellerPhysicsEngine.MinCylinderLitres, PropellerPhysicsEngine.MaxCylinderLitres);
+            float newLitres = Slider(shownLitres, PropellerPhysicsEngine.MinCylinderLitres, PropellerPhysicsEngine.MaxCylinderLitres, 0.05f, "{0:F2} L each",
                 "Swept volume of one cylinder. Bigger cylinders make more power but make a radial wider and an inline longer and taller.");
             // The 0.004 L threshold stops the clamped display value from registering as a change
             // when nothing was touched.
@@ -1031,7 +1031,7 @@ namespace ROPlanesPlus
                     }
                     DrawSwatch(new Rect(r.x, r.y, r.width, r.height * 0.55f), PropellerPresets.LiveryTop[i]);
                     DrawSwatch(new Rect(r.x, r.y + r.height * 0.55f, r.width, r.height * 0.45f), PropellerPresets.LiveryBottom[i]);
-                    if (i == 14)
+                    if (i == PropellerPresets.CustomLiveryIndex)
                     {
                         Color32 cowl = CustomPaint.ParseColor(t.paintCowl, PropellerPresets.PaintColors[6]);
                         Color32 spin = CustomPaint.ParseColor(t.paintSpinner, PropellerPresets.PaintColors[0]);
@@ -1049,7 +1049,7 @@ namespace ROPlanesPlus
                 GUILayout.EndHorizontal();
                 GUILayout.Space(4f);
             }
-            if (current == 14)
+            if (current == PropellerPresets.CustomLiveryIndex)
             {
                 string picked = PaintPicker("COWLING COLOUR", t.paintCowl);
                 if (picked != t.paintCowl)
@@ -1141,8 +1141,7 @@ namespace ROPlanesPlus
             }
             if (t.autoCowl)
             {
-                string[] fits = new string[] { "Tight", "Standard", "Roomy" };
-                int fit = ButtonRow(fits, new string[]
+                int fit = ButtonRow(PropellerPhysicsEngine.CowlFitNames, new string[]
                 {
                     "Cowling hugging the engine, like the Bf 109, Spitfire or Fw 190: the slimmest nose and the least drag.",
                     "Normal clearance around the engine.",
@@ -1595,27 +1594,27 @@ namespace ROPlanesPlus
             }
             StopPreview();
             ModuleProceduralPropeller t = _target;
-            if (_prevAudio == null)
+            if (_previewAudio == null)
             {
-                _prevAudio = new PropellerAudio();
-                _prevAudio.InitPreview(transform);
+                _previewAudio = new PropellerAudio();
+                _previewAudio.InitPreview(transform);
             }
-            _prevAudio.Configure(t, t.CurrentMetrics);
-            _prevSeq = new EngineStartSequence();
-            _prevSeq.Configure(t, t.CurrentMetrics);
-            _prevSeq.Warmth = 0f;
-            _prevTime = 0f;
-            _prevRunTime = -1f;
-            _prevOffTime = -1f;
-            _prevRPM = 0f;
-            _prevLoad = 0f;
-            _prevIgnition = true;
+            _previewAudio.Configure(t, t.CurrentMetrics);
+            _previewSeq = new EngineStartSequence();
+            _previewSeq.Configure(t, t.CurrentMetrics);
+            _previewSeq.Warmth = 0f;
+            _previewTime = 0f;
+            _previewRunTime = -1f;
+            _previewOffTime = -1f;
+            _previewRPM = 0f;
+            _previewLoad = 0f;
+            _previewIgnition = true;
         }
 
         // Start from cold, idle, run up to full power, hold it, throttle back and shut down.
         private void UpdatePreview(float dt)
         {
-            if (_prevTime < 0f || _prevAudio == null || _prevSeq == null)
+            if (_previewTime < 0f || _previewAudio == null || _previewSeq == null)
             {
                 return;
             }
@@ -1629,19 +1628,19 @@ namespace ROPlanesPlus
             }
             // Frame time is capped at 0.1 s so a hitch does not jump the sequence forward.
             dt = Mathf.Min(dt, 0.1f);
-            _prevTime += dt;
+            _previewTime += dt;
             ModuleProceduralPropeller t = _target;
             PropellerPerformanceMetrics m = t.CurrentMetrics;
             bool turbine = t.IsTurboprop;
-            if (_prevSeq.Phase == EnginePhase.Running && _prevRunTime < 0f)
+            if (_previewSeq.Phase == EnginePhase.Running && _previewRunTime < 0f)
             {
-                _prevRunTime = 0f;
+                _previewRunTime = 0f;
             }
-            if (_prevRunTime >= 0f)
+            if (_previewRunTime >= 0f)
             {
-                _prevRunTime += dt;
+                _previewRunTime += dt;
             }
-            float run = _prevRunTime;
+            float run = _previewRunTime;
             float throttle = 0f;
             if (run >= 3f && run < 5f)
             {
@@ -1651,62 +1650,62 @@ namespace ROPlanesPlus
             {
                 throttle = 1f;
             }
-            if (run >= 13f && _prevIgnition)
+            if (run >= 13f && _previewIgnition)
             {
-                _prevIgnition = false;
-                _prevOffTime = 0f;
+                _previewIgnition = false;
+                _previewOffTime = 0f;
             }
-            _prevSeq.Tick(dt, _prevIgnition, _prevRPM);
+            _previewSeq.Tick(dt, _previewIgnition, _previewRPM);
             float maxRpm = Mathf.Max(200f, m.maxPropRPM);
-            if (_prevSeq.Starting)
+            if (_previewSeq.Starting)
             {
-                _prevRPM = _prevSeq.SeqPropRPM;
+                _previewRPM = _previewSeq.SeqPropRPM;
             }
-            else if (_prevSeq.Phase == EnginePhase.Running)
+            else if (_previewSeq.Phase == EnginePhase.Running)
             {
                 // RPM reaches maximum at two-thirds throttle. The approach is first-order, slower
                 // for a turbine (1.6 s) than for a piston engine (0.9 s).
-                float targetRpm = Mathf.Lerp(_prevSeq.IdlePropRPM, maxRpm, Mathf.Clamp01(throttle * 1.5f));
-                _prevRPM += (targetRpm - _prevRPM) * (1f - Mathf.Exp(-dt / (turbine ? 1.6f : 0.9f)));
+                float targetRpm = Mathf.Lerp(_previewSeq.IdlePropRPM, maxRpm, Mathf.Clamp01(throttle * 1.5f));
+                _previewRPM += (targetRpm - _previewRPM) * (1f - Mathf.Exp(-dt / (turbine ? 1.6f : 0.9f)));
             }
             else
             {
                 // After shutdown a piston engine also loses RPM to friction of 15% of RPM per
                 // second. A turbine only slows by the sequence's own deceleration.
-                float friction = turbine ? 0f : 0.15f * _prevRPM;
-                _prevRPM = Mathf.Max(0f, _prevRPM - (_prevSeq.OffDecel(_prevRPM) + friction) * dt);
+                float friction = turbine ? 0f : 0.15f * _previewRPM;
+                _previewRPM = Mathf.Max(0f, _previewRPM - (_previewSeq.OffDecel(_previewRPM) + friction) * dt);
             }
-            float targetLoad = _prevSeq.Phase == EnginePhase.Running ? throttle : 0f;
-            _prevLoad += (targetLoad - _prevLoad) * (1f - Mathf.Exp(-dt / (turbine ? 1f : 0.25f)));
-            _prevAudio.OnSequenceEvents(_prevSeq.TakeEvents());
+            float targetLoad = _previewSeq.Phase == EnginePhase.Running ? throttle : 0f;
+            _previewLoad += (targetLoad - _previewLoad) * (1f - Mathf.Exp(-dt / (turbine ? 1f : 0.25f)));
+            _previewAudio.OnSequenceEvents(_previewSeq.TakeEvents());
             EngineSoundInput input = default(EngineSoundInput);
-            input.phase = _prevSeq.Phase;
-            input.propRPM = _prevRPM;
+            input.phase = _previewSeq.Phase;
+            input.propRPM = _previewRPM;
             // Crank RPM is propeller RPM divided by the gear ratio. The ratio has a floor of 0.05
             // to avoid dividing by zero.
-            input.engineRPM = turbine ? 0f : _prevRPM / Mathf.Max(0.05f, _prevSeq.GearRatio);
-            input.coreN = _prevSeq.CoreN;
-            input.firing = _prevSeq.Firing;
-            input.starter = _prevSeq.Starter;
-            input.starterEngaged = _prevSeq.StarterEngaged;
-            input.igniters = _prevSeq.Igniters;
-            input.load = _prevSeq.Starting ? 0.1f * _prevSeq.Firing : _prevLoad;
-            input.roughness = _prevSeq.Roughness;
+            input.engineRPM = turbine ? 0f : _previewRPM / Mathf.Max(0.05f, _previewSeq.GearRatio);
+            input.coreN = _previewSeq.CoreN;
+            input.firing = _previewSeq.Firing;
+            input.starter = _previewSeq.Starter;
+            input.starterEngaged = _previewSeq.StarterEngaged;
+            input.igniters = _previewSeq.Igniters;
+            input.load = _previewSeq.Starting ? 0.1f * _previewSeq.Firing : _previewLoad;
+            input.roughness = _previewSeq.Roughness;
             input.pressure = 1f;
             // Tip Mach equals π × diameter × rpm / 60, divided by 340 m/s. For example, 3 m at
             // 1400 rpm is about Mach 0.65.
-            input.tipMach = Mathf.PI * t.propDiameter * _prevRPM / 60f / 340f;
+            input.tipMach = Mathf.PI * t.propDiameter * _previewRPM / 60f / 340f;
             bool charged = !turbine && t.aspirationIndex != 0;
-            input.boost = charged && _prevSeq.Phase == EnginePhase.Running ? Mathf.Clamp01(0.15f + 0.6f * _prevLoad) : 0f;
+            input.boost = charged && _previewSeq.Phase == EnginePhase.Running ? Mathf.Clamp01(0.15f + 0.6f * _previewLoad) : 0f;
             input.boostPitch = 1f;
-            _prevAudio.Tick(dt, input);
+            _previewAudio.Tick(dt, input);
             // Pops are taken each tick even though the preview does not use them, so they do not
             // pile up.
-            _prevAudio.TakePops();
-            if (_prevOffTime >= 0f)
+            _previewAudio.TakePops();
+            if (_previewOffTime >= 0f)
             {
-                _prevOffTime += dt;
-                if (_prevOffTime > (turbine ? 10f : 5f))
+                _previewOffTime += dt;
+                if (_previewOffTime > (turbine ? 10f : 5f))
                 {
                     StopPreview();
                 }
@@ -1715,12 +1714,12 @@ namespace ROPlanesPlus
 
         private void StopPreview()
         {
-            // _prevTime below zero marks the preview as stopped. The audio object is kept so a
+            // _previewTime below zero marks the preview as stopped. The audio object is kept so a
             // later preview can reuse it; OnDestroy releases it.
-            _prevTime = -1f;
-            if (_prevAudio != null)
+            _previewTime = -1f;
+            if (_previewAudio != null)
             {
-                _prevAudio.StopAll();
+                _previewAudio.StopAll();
             }
         }
 
@@ -1735,7 +1734,7 @@ namespace ROPlanesPlus
             return tex;
         }
 
-        private GUIStyle Button(Texture2D normal, Texture2D hover, Color text, bool bold, int fontSize)
+        private GUIStyle ButtonStyle(Texture2D normal, Texture2D hover, Color text, bool bold, int fontSize)
         {
             GUIStyle s = new GUIStyle(HighLogic.Skin.button);
             s.normal.background = normal;
@@ -1839,7 +1838,7 @@ namespace ROPlanesPlus
             _sBox.padding = new RectOffset(8, 8, 6, 6);
             _sBox.fontSize = 12;
 
-            _sCard = Button(_tCard, _tCardHover, new Color(0.92f, 0.94f, 0.96f), false, 13);
+            _sCard = ButtonStyle(_tCard, _tCardHover, new Color(0.92f, 0.94f, 0.96f), false, 13);
             _sCard.alignment = TextAnchor.UpperLeft;
             _sCard.padding = new RectOffset(10, 8, 6, 6);
             _sCard.margin = new RectOffset(0, 6, 0, 6);
@@ -1853,10 +1852,10 @@ namespace ROPlanesPlus
             _sRow.margin = new RectOffset(0, 0, 0, 3);
             _sRow.padding = new RectOffset(10, 8, 3, 3);
 
-            _sBtn = Button(_tBtn, _tBtnHover, new Color(0.9f, 0.92f, 0.95f), false, 12);
-            _sBtnOn = Button(_tBtnOn, _tBtnOn, new Color(0.08f, 0.06f, 0.03f), true, 12);
-            _sTab = Button(_tBtn, _tBtnHover, new Color(0.8f, 0.84f, 0.9f), true, 13);
-            _sTabOn = Button(_tAccent, _tAccent, new Color(0.08f, 0.06f, 0.03f), true, 13);
+            _sBtn = ButtonStyle(_tBtn, _tBtnHover, new Color(0.9f, 0.92f, 0.95f), false, 12);
+            _sBtnOn = ButtonStyle(_tBtnOn, _tBtnOn, new Color(0.08f, 0.06f, 0.03f), true, 12);
+            _sTab = ButtonStyle(_tBtn, _tBtnHover, new Color(0.8f, 0.84f, 0.9f), true, 13);
+            _sTabOn = ButtonStyle(_tAccent, _tAccent, new Color(0.08f, 0.06f, 0.03f), true, 13);
         }
     }
 }
