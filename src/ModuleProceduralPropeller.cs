@@ -441,7 +441,7 @@ namespace ROPlanesPlus
         /// <summary>The historical preset this engine matches, or null when the
         /// player has moved any engine-shaping slider off it ("Custom").</summary>
         public PropellerPreset ActivePreset =>
-            string.Equals(selectedPreset, "Custom", StringComparison.OrdinalIgnoreCase)
+            string.Equals(selectedPreset, PropellerPresets.CustomId, StringComparison.OrdinalIgnoreCase)
                 ? null
                 : PropellerPresets.GetPreset(selectedPreset);
 
@@ -772,7 +772,7 @@ namespace ROPlanesPlus
                 // not.
                 if (ActivePreset != null)
                 {
-                    selectedPreset = "Custom";
+                    selectedPreset = PropellerPresets.CustomId;
                     _lastPreset = selectedPreset;
                 }
             }
@@ -1693,23 +1693,23 @@ namespace ROPlanesPlus
 
         private void OnSequenceEvents(int ev)
         {
-            // Bits 32 and 64 are removed for a wrecked prop before the events go to audio and
-            // effects.
+            // The shutdown and prop-stopped events are removed for a wrecked prop before the events
+            // go to audio and effects.
             if (propDamaged)
-                ev &= ~(32 | 64);
+                ev &= ~(EngineStartSequence.EvShutdown | EngineStartSequence.EvPropStopped);
             if (ev == 0)
                 return;
             if (_audio != null)
                 _audio.OnSequenceEvents(ev);
             if (_effects == null)
                 return;
-            if ((ev & 2) != 0)
+            if ((ev & EngineStartSequence.EvCough) != 0)
                 _effects.Cough();
-            if ((ev & 4) != 0)
+            if ((ev & EngineStartSequence.EvCatch) != 0)
                 _effects.StartBurst();
-            if ((ev & 8) != 0)
+            if ((ev & EngineStartSequence.EvLightOff) != 0)
                 _effects.LightOff();
-            if ((ev & 16) != 0)
+            if ((ev & EngineStartSequence.EvMisfire) != 0)
                 _effects.Pop();
         }
 
@@ -2036,7 +2036,7 @@ namespace ROPlanesPlus
 
         #endregion
 
-        #region Manager registration
+        #region Debug tools
 
         /// <summary>
         /// Read once per session from the game database. The debug strike button appears only if a
@@ -2095,7 +2095,7 @@ namespace ROPlanesPlus
 
         public void MarkCustom()
         {
-            selectedPreset = "Custom";
+            selectedPreset = PropellerPresets.CustomId;
             _lastPreset = selectedPreset;
         }
 
@@ -2104,7 +2104,7 @@ namespace ROPlanesPlus
             // An unknown preset id falls back to Custom; names are rewritten to their canonical
             // option strings.
             PropellerPreset preset = PropellerPresets.GetPreset(selectedPreset);
-            selectedPreset = preset != null ? preset.id : "Custom";
+            selectedPreset = preset != null ? preset.id : PropellerPresets.CustomId;
             architectureName = PropellerPresets.ArchitectureOptions[PropellerPresets.ParseArchitecture(architectureName)];
             subStyleName = PropellerPresets.SubStyleOptions[PropellerPresets.ParseSubStyle(subStyleName)];
             liveryName = PropellerPresets.LiveryOptions[PropellerPresets.ParseLivery(liveryName)];
@@ -2413,10 +2413,9 @@ namespace ROPlanesPlus
 
             // Index 14 is the custom-paint livery; its colours come from the hex paint fields,
             // falling back to palette entries.
-            const int customLivery = 14;
             int livery = PropellerPresets.ParseLivery(liveryName);
             Texture2D tex;
-            if (livery == customLivery)
+            if (livery == PropellerPresets.CustomLiveryIndex)
             {
                 tex = CustomPaint.GetTexture(
                     CustomPaint.ParseColor(paintCowl, PropellerPresets.PaintColors[6]),
