@@ -557,11 +557,11 @@ namespace ROPlanesPlus
         {
             // Length takes the larger of the top length and the raked hook face. Worked example:
             // length 2.4, hook face 75 % and rake 12 % give 1.8 + 0.288 = 2.088, so 2.4 is used.
-            float lengthAft = Mathf.Max(pylonLength,
+            float overallLength = Mathf.Max(pylonLength,
                 pylonLength * bottomLengthPct * 0.01f + Mathf.Abs(sweepPct) * 0.01f * pylonLength);
             float width = pylonWidth * Mathf.Max(1f, bottomWidthPct * 0.01f);
 
-            return new Vector3(width, lengthAft, pylonHeight) - defaultSize;
+            return new Vector3(width, overallLength, pylonHeight) - defaultSize;
         }
 
         public ModifierChangeWhen GetModuleSizeChangeWhen() => ModifierChangeWhen.CONSTANTLY;

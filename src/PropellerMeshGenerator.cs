@@ -348,7 +348,7 @@ namespace ROPlanesPlus
             }
             else if (arch == EngineArchitecture.VInline)
             {
-                float xOffset = subStyle == 1 ? cowlR * 0.28f : -cowlR * 0.18f;
+                float zOffset = subStyle == 1 ? cowlR * 0.28f : -cowlR * 0.18f;
                 int rowsPerBank = subStyle == 2 ? 2 : 1;
                 int cyl = PropellerPhysicsEngine.CylindersPerRow(m);
 
@@ -356,15 +356,15 @@ namespace ROPlanesPlus
                 {
                     for (int slot = 0; slot < rowsPerBank; slot++)
                     {
-                        float bankXOffset = xOffset + (slot * (cowlR * 0.36f));
+                        float bankZOffset = zOffset + (slot * (cowlR * 0.36f));
 
                         for (int i = 0; i < cyl; i++)
                         {
                             float t = (i + 0.5f) / cyl;
                             float yPos = Mathf.Lerp(engineBack + 0.18f * cowlL, yStart - 0.2f * cowlL, t);
                             float cylRx = Mathf.Lerp(cowlR * 0.86f, spinR * 1.35f, t);
-                            Vector3 p0 = new Vector3(bank * cylRx * 0.88f, yPos, bankXOffset);
-                            Vector3 p1 = new Vector3(bank * cylRx * 1.12f, yPos - 0.06f * cowlL, bankXOffset);
+                            Vector3 p0 = new Vector3(bank * cylRx * 0.88f, yPos, bankZOffset);
+                            Vector3 p1 = new Vector3(bank * cylRx * 1.12f, yPos - 0.06f * cowlL, bankZOffset);
                             AddFrustum(exhMb, p0, p1, cowlR * 0.055f, cowlR * 0.048f, 0.1f, 0.9f, 0.66f, 0.79f, 8, false, true);
                         }
                     }
@@ -464,8 +464,8 @@ namespace ROPlanesPlus
             RuntimeMeshBuffer spinColMb = new RuntimeMeshBuffer();
             {
                 Vector3 anchor = new Vector3(0, pusher ? yEnd : yStart, 0);
-                Vector3 axisDir = new Vector3(0, pusher ? yEnd - spinL : yStart + spinL, 0);
-                AddFrustum(spinColMb, anchor, axisDir, spinR, spinR * 0.15f, 0f, 1f, 0f, 1f, 12, true, true);
+                Vector3 spinTip = new Vector3(0, pusher ? yEnd - spinL : yStart + spinL, 0);
+                AddFrustum(spinColMb, anchor, spinTip, spinR, spinR * 0.15f, 0f, 1f, 0f, 1f, 12, true, true);
                 spinColMb.ApplyToMesh(spinColMesh, "ROPP_SpinnerCollider");
             }
 
@@ -543,7 +543,6 @@ namespace ROPlanesPlus
             if (spinnerStyle == SpinnerStyle.ExposedHub)
                 spinL *= 0.42f;
 
-            float baseSpinR = cowlR;
             float ratioToCowlR;
             switch (arch)
             {
@@ -551,7 +550,7 @@ namespace ROPlanesPlus
                 case EngineArchitecture.Radial: ratioToCowlR = 0.36f; break;
                 default: ratioToCowlR = 0.38f; break;
             }
-            spinR = baseSpinR * ratioToCowlR;
+            spinR = cowlR * ratioToCowlR;
         }
 
         /// <summary>Live blade rebuild only — hub discs stay as-is (no remap, no profile walk).</summary>
@@ -621,8 +620,7 @@ namespace ROPlanesPlus
             // The port points reproduce the positions of the detail frustums in the main build.
             // Each formula here must track its counterpart above, or the effects will be detached
             // from the mesh.
-            float yAftPlate = yStart;
-            float yForwardPlane = yAftPlate - cowlL;
+            float engineBack = yStart - cowlL;
             float cowlR = 0.5f * cowlD;
             float spinR, spinL;
             ComputeSpinnerDims(arch, spinnerStyle, cowlD, out spinR, out spinL);
@@ -630,26 +628,26 @@ namespace ROPlanesPlus
             Vector3 p0, p1;
             if (arch == EngineArchitecture.Radial)
             {
-                p0 = new Vector3(cowlR * 0.72f, yForwardPlane + 0.22f * cowlL, cowlR * 0.54f);
-                p1 = new Vector3(cowlR * 0.86f, yForwardPlane - 0.04f * cowlL, cowlR * 0.62f);
+                p0 = new Vector3(cowlR * 0.72f, engineBack + 0.22f * cowlL, cowlR * 0.54f);
+                p1 = new Vector3(cowlR * 0.86f, engineBack - 0.04f * cowlL, cowlR * 0.62f);
             }
             else if (arch == EngineArchitecture.VInline)
             {
-                float xOffset = subStyle == 1 ? cowlR * 0.28f : -cowlR * 0.18f;
-                float yPos = Mathf.Lerp(yForwardPlane + 0.18f * cowlL, yStart - 0.2f * cowlL, 0.5f);
+                float zOffset = subStyle == 1 ? cowlR * 0.28f : -cowlR * 0.18f;
+                float yPos = Mathf.Lerp(engineBack + 0.18f * cowlL, yStart - 0.2f * cowlL, 0.5f);
                 float cylRx = Mathf.Lerp(cowlR * 0.86f, spinR * 1.35f, 0.5f);
-                p0 = new Vector3(cylRx * 0.88f, yPos, xOffset);
-                p1 = new Vector3(cylRx * 1.12f, yPos - 0.06f * cowlL, xOffset);
+                p0 = new Vector3(cylRx * 0.88f, yPos, zOffset);
+                p1 = new Vector3(cylRx * 1.12f, yPos - 0.06f * cowlL, zOffset);
             }
             else if (subStyle == 0) // Le Rhône rotary
             {
-                p0 = new Vector3(cowlR * 0.68f, yForwardPlane + 0.35f * cowlL, cowlR * 0.24f);
-                p1 = new Vector3(cowlR * 0.92f, yForwardPlane + 0.04f * cowlL, cowlR * 0.34f);
+                p0 = new Vector3(cowlR * 0.68f, engineBack + 0.35f * cowlL, cowlR * 0.24f);
+                p1 = new Vector3(cowlR * 0.92f, engineBack + 0.04f * cowlL, cowlR * 0.34f);
             }
             else if (subStyle == 1) // Bentley BR2 rotary
             {
-                p0 = new Vector3(cowlR * 0.72f, yForwardPlane + 0.22f * cowlL, cowlR * 0.22f);
-                p1 = new Vector3(cowlR * 0.98f, yForwardPlane + 0.1f * cowlL, cowlR * 0.28f);
+                p0 = new Vector3(cowlR * 0.72f, engineBack + 0.22f * cowlL, cowlR * 0.22f);
+                p1 = new Vector3(cowlR * 0.98f, engineBack + 0.1f * cowlL, cowlR * 0.28f);
             }
             else // Gnôme rotary
             {
@@ -693,21 +691,21 @@ namespace ROPlanesPlus
             float nacelleMul = nacelle == NacelleStyle.StreamlinedTankNacelle ? 1.55f :
                                nacelle == NacelleStyle.ShortWingNacelle ? 1.25f : 1f;
             float yStart = 0.5f * cowlL * nacelleMul;
-            float yForwardPlane = yStart - cowlL;
+            float engineBack = yStart - cowlL;
             float cowlR = 0.5f * cowlD;
             float spinR, spinL;
             ComputeSpinnerDims(arch, spinnerStyle, cowlD, out spinR, out spinL);
 
-            float xOffset = subStyle == 1 ? cowlR * 0.28f : -cowlR * 0.18f;
+            float zOffset = subStyle == 1 ? cowlR * 0.28f : -cowlR * 0.18f;
             float[] ts = { 0.12f, 0.5f, 0.88f };
             Vector3[] pts = new Vector3[ts.Length];
             for (int i = 0; i < ts.Length; i++)
             {
-                float y = Mathf.Lerp(yForwardPlane + 0.18f * cowlL, yStart - 0.2f * cowlL, ts[i]) - 0.06f * cowlL;
-                float zOut = Mathf.Lerp(cowlR * 0.86f, spinR * 1.35f, ts[i]);
+                float y = Mathf.Lerp(engineBack + 0.18f * cowlL, yStart - 0.2f * cowlL, ts[i]) - 0.06f * cowlL;
+                float cylRx = Mathf.Lerp(cowlR * 0.86f, spinR * 1.35f, ts[i]);
                 // This is the outer end of the bank-exhaust frustum (×1.12, shifted −6% of the
                 // cowl length in Y) at three positions along the bank.
-                pts[i] = new Vector3(zOut * 1.12f, m.isPusher ? -y : y, xOffset);
+                pts[i] = new Vector3(cylRx * 1.12f, m.isPusher ? -y : y, zOffset);
             }
             return pts;
         }
@@ -721,45 +719,45 @@ namespace ROPlanesPlus
             RuntimeMeshBuffer bladesMb = new RuntimeMeshBuffer();
             RuntimeMeshBuffer discMb = new RuntimeMeshBuffer();
 
-            int spinNose = 24;
+            int spinAngSegs = 24;
             int spinAxialSeg = 12;
 
-            int[,] ids = new int[spinAxialSeg + 1, spinNose + 1];
+            int[,] ids = new int[spinAxialSeg + 1, spinAngSegs + 1];
             for (int a = 0; a <= spinAxialSeg; a++)
             {
                 float az = (float)a / spinAxialSeg;
-                float z, spinYaw;
+                float y, ringR;
 
                 if (isRear)
                 {
                     // The rear hub is a short collar centred on its origin, spanning ±45% of its
                     // length and narrowing slightly toward the front.
-                    z = Mathf.Lerp(-0.45f * hubSpinL, 0.45f * hubSpinL, az);
-                    spinYaw = Mathf.Lerp(hubSpinR * 1.06f, hubSpinR * 0.96f, az);
+                    y = Mathf.Lerp(-0.45f * hubSpinL, 0.45f * hubSpinL, az);
+                    ringR = Mathf.Lerp(hubSpinR * 1.06f, hubSpinR * 0.96f, az);
                 }
                 else
                 {
-                    z = az * hubSpinL;
+                    y = az * hubSpinL;
                     if (spinnerStyle == SpinnerStyle.RoundedDome || spinnerStyle == SpinnerStyle.ExposedHub)
-                        spinYaw = hubSpinR * Mathf.Sqrt(Mathf.Max(0f, 1f - az * az));
+                        ringR = hubSpinR * Mathf.Sqrt(Mathf.Max(0f, 1f - az * az));
                     else if (spinnerStyle == SpinnerStyle.HollowCannon)
                     {
-                        spinYaw = Mathf.Lerp(hubSpinR, hubSpinR * 0.28f, Mathf.Pow(az, 1.35f));
+                        ringR = Mathf.Lerp(hubSpinR, hubSpinR * 0.28f, Mathf.Pow(az, 1.35f));
                     }
                     else
                     {
-                        spinYaw = hubSpinR * Mathf.Sqrt(Mathf.Max(0f, 1f - Mathf.Pow(az, 1.75f)));
+                        ringR = hubSpinR * Mathf.Sqrt(Mathf.Max(0f, 1f - Mathf.Pow(az, 1.75f)));
                     }
                 }
 
                 float v = Mathf.Lerp(0.81f, 0.99f, az);
-                for (int n = 0; n <= spinNose; n++)
+                for (int n = 0; n <= spinAngSegs; n++)
                 {
-                    float s = (float)n / spinNose;
+                    float s = (float)n / spinAngSegs;
                     float angle = s * Mathf.PI * 2f;
                     float sx = Mathf.Sin(angle);
                     float cz = -Mathf.Cos(angle);
-                    Vector3 p = new Vector3(spinYaw * sx, z, spinYaw * cz);
+                    Vector3 p = new Vector3(ringR * sx, y, ringR * cz);
                     Vector3 normal = new Vector3(sx, isRear ? 0.08f : 0.35f * az, cz).normalized;
                     ids[a, n] = spinMb.AddVertex(p, new Vector2(Mathf.Lerp(0.71f, 0.99f, s), v), normal);
                 }
@@ -767,24 +765,24 @@ namespace ROPlanesPlus
 
             for (int a = 0; a < spinAxialSeg; a++)
             {
-                for (int n = 0; n < spinNose; n++)
+                for (int n = 0; n < spinAngSegs; n++)
                     spinMb.AddQuad(ids[a, n], ids[a + 1, n], ids[a + 1, n + 1], ids[a, n + 1]);
             }
 
             // The open rear face sits at −45% of the length for the rear collar, and at the base
             // for the front spinner. It must match the first ring above.
             float frontOpenY = isRear ? -0.45f * hubSpinL : 0f;
-            float yFrontR = isRear ? hubSpinR * 1.06f : hubSpinR;
+            float frontOpenR = isRear ? hubSpinR * 1.06f : hubSpinR;
             {
                 int c = spinMb.AddVertex(new Vector3(0, frontOpenY, 0), new Vector2(0.85f, 0.82f), Vector3.down);
                 int rs = spinMb.verts.Count;
-                for (int n = 0; n <= spinNose; n++)
+                for (int n = 0; n <= spinAngSegs; n++)
                 {
-                    float angle = (float)n / spinNose * Mathf.PI * 2f;
-                    spinMb.AddVertex(new Vector3(yFrontR * Mathf.Sin(angle), frontOpenY, -yFrontR * Mathf.Cos(angle)), new Vector2(0.85f, 0.82f), Vector3.down);
+                    float angle = (float)n / spinAngSegs * Mathf.PI * 2f;
+                    spinMb.AddVertex(new Vector3(frontOpenR * Mathf.Sin(angle), frontOpenY, -frontOpenR * Mathf.Cos(angle)), new Vector2(0.85f, 0.82f), Vector3.down);
                 }
 
-                for (int n = 0; n < spinNose; n++)
+                for (int n = 0; n < spinAngSegs; n++)
                     spinMb.AddTri(c, rs + n + 1, rs + n);
             }
 
@@ -792,22 +790,22 @@ namespace ROPlanesPlus
             // rear collar, and on the hollow cannon spinner, which ends at 28% radius.
             if (isRear || spinnerStyle == SpinnerStyle.HollowCannon)
             {
-                float rearOpenZ = isRear ? 0.45f * hubSpinL : hubSpinL;
-                float yOpen = isRear ? hubSpinR * 0.96f : hubSpinR * 0.28f;
-                int c = spinMb.AddVertex(new Vector3(0, rearOpenZ, 0), new Vector2(0.85f, 0.5f), Vector3.up);
+                float rearOpenY = isRear ? 0.45f * hubSpinL : hubSpinL;
+                float rearOpenR = isRear ? hubSpinR * 0.96f : hubSpinR * 0.28f;
+                int c = spinMb.AddVertex(new Vector3(0, rearOpenY, 0), new Vector2(0.85f, 0.5f), Vector3.up);
                 int rs = spinMb.verts.Count;
-                for (int n = 0; n <= spinNose; n++)
+                for (int n = 0; n <= spinAngSegs; n++)
                 {
-                    float angle = (float)n / spinNose * Mathf.PI * 2f;
-                    spinMb.AddVertex(new Vector3(yOpen * Mathf.Sin(angle), rearOpenZ, -yOpen * Mathf.Cos(angle)), new Vector2(0.85f, 0.5f), Vector3.up);
+                    float angle = (float)n / spinAngSegs * Mathf.PI * 2f;
+                    spinMb.AddVertex(new Vector3(rearOpenR * Mathf.Sin(angle), rearOpenY, -rearOpenR * Mathf.Cos(angle)), new Vector2(0.85f, 0.5f), Vector3.up);
                 }
 
-                for (int n = 0; n < spinNose; n++)
+                for (int n = 0; n < spinAngSegs; n++)
                     spinMb.AddTri(c, rs + n, rs + n + 1);
             }
 
-            float yPropR = 0.5f * propD;
-            float hubChordSpin = hubSpinR * 0.8f;
+            float propR = 0.5f * propD;
+            float bladeRootR = hubSpinR * 0.8f;
             float yHub = isRear ? 0f : 0.26f * hubSpinL;           // plane of the blade roots
             // The blade root plane follows the pusher flip directly, because the blades buffer is
             // not passed through MirrorBufferY.
@@ -829,8 +827,8 @@ namespace ROPlanesPlus
                 float theta = (b + (isRear ? 0.5f : 0f)) * (2f * Mathf.PI / blades);
                 float st = Mathf.Sin(theta);
                 float ctW = -Mathf.Cos(theta);
-                float propXRadial = Mathf.Cos(theta) * sense;
-                float propZRadial = Mathf.Sin(theta) * sense;
+                float chordX = Mathf.Cos(theta) * sense;
+                float chordZ = Mathf.Sin(theta) * sense;
 
                 float spanScale = 1f, bendScale = 1f;
                 float damageTorsionMax = 0f, damageTorsionPhase = 0f, damageSweep = 0f;
@@ -855,7 +853,7 @@ namespace ROPlanesPlus
                 }
 
                 Vector3 rollAxis = new Vector3(st, 0f, ctW);                   // spanwise
-                Vector3 flapAxis = new Vector3(propXRadial, 0f, propZRadial);  // chordwise
+                Vector3 flapAxis = new Vector3(chordX, 0f, chordZ);  // chordwise
                 Vector3 collectiveAxis = Vector3.up;
                 if (damaged)
                 {
@@ -869,36 +867,36 @@ namespace ROPlanesPlus
                 }
 
                 int[,] pid = new int[usedSpan + 1, segs + 1];
-                float rootOrbitRadius = 0f;
-                Vector3 rootPos = Vector3.zero;
-                Vector3 deformedRootPos = Vector3.zero;
+                float tipSweep = 0f;
+                Vector3 previousPos = Vector3.zero;
+                Vector3 previousDeformedPos = Vector3.zero;
                 float previousTorsion = 0f;
                 for (int i = 0; i <= usedSpan; i++)
                 {
                     float t = (float)i / usedSpan;
                     float tt = t * spanScale;
-                    float axisDist = Mathf.Lerp(hubChordSpin, yPropR, tt);
+                    float axisDist = Mathf.Lerp(bladeRootR, propR, tt);
 
                     // Chord shape per planform; the scimitar tip is swept sideways.
                     float lateral = 0f;
                     float chord;
                     if (planform == BladePlanform.Scimitar)
                     {
-                        chord = yPropR * (0.15f * Mathf.Sin(Mathf.PI * Mathf.Pow(tt, 0.72f)) + 0.045f * (1f - tt));
-                        lateral = yPropR * 0.11f * Mathf.Pow(tt, 2.2f);
+                        chord = propR * (0.15f * Mathf.Sin(Mathf.PI * Mathf.Pow(tt, 0.72f)) + 0.045f * (1f - tt));
+                        lateral = propR * 0.11f * Mathf.Pow(tt, 2.2f);
                     }
                     else if (planform == BladePlanform.Paddle)
                     {
-                        chord = yPropR * (0.165f * (0.35f + 0.65f * Mathf.Sin(Mathf.PI * Mathf.Pow(tt, 0.65f))));
+                        chord = propR * (0.165f * (0.35f + 0.65f * Mathf.Sin(Mathf.PI * Mathf.Pow(tt, 0.65f))));
                     }
                     else
                     {
-                        chord = yPropR * (0.14f * Mathf.Sin(Mathf.PI * Mathf.Pow(tt, 0.8f)) + 0.04f * (1f - tt));
+                        chord = propR * (0.14f * Mathf.Sin(Mathf.PI * Mathf.Pow(tt, 0.8f)) + 0.04f * (1f - tt));
                     }
                     // On the last iteration, lateral holds the tip sweep, which places the
                     // undamaged tip-cap centre.
                     if (i == usedSpan)
-                        rootOrbitRadius = lateral;
+                        tipSweep = lateral;
                     float thick = chord * Mathf.Lerp(0.28f, 0.06f, Mathf.Pow(tt, 0.65f)); // root-to-tip airfoil taper
 
                     // Blade pitch: 40° at the root down to 15° at the tip.
@@ -908,7 +906,7 @@ namespace ROPlanesPlus
                     float sp = Mathf.Sin(pitchRad);
 
                     // Damage torsion builds up past the bend station.
-                    float torsionScale = 0f;
+                    float torsionDeg = 0f;
                     // Torsion is applied only past the bend station, and only if the blade still
                     // reaches beyond it.
                     if (damaged && tt > bendScale && spanScale > bendScale)
@@ -918,9 +916,9 @@ namespace ROPlanesPlus
                         float flick = 1f - Mathf.Pow(1f - along, 6f);
                         // The phase blends a slow quadratic build-up with a sharp early "flick"
                         // curve, 1 − (1 − x)⁶.
-                        torsionScale = damageTorsionMax * Mathf.Lerp(quadratic, flick, damageTorsionPhase);
+                        torsionDeg = damageTorsionMax * Mathf.Lerp(quadratic, flick, damageTorsionPhase);
                     }
-                    Quaternion torsion = AxisAngle(torsionScale, collectiveAxis);
+                    Quaternion torsion = AxisAngle(torsionDeg, collectiveAxis);
 
                     // Radial centreline; each station follows the previous one,
                     // rotated by the mean torsion of both stations. The first
@@ -931,10 +929,10 @@ namespace ROPlanesPlus
                     // continuous. Rotating each station about the hub instead would tear the blade
                     // apart at large angles such as 200°.
                     Vector3 deformedPos = i == 0 ? centerRadial
-                        : deformedRootPos + AxisAngle(0.5f * (torsionScale + previousTorsion), collectiveAxis) * (centerRadial - rootPos);
-                    rootPos = centerRadial;
-                    deformedRootPos = deformedPos;
-                    previousTorsion = torsionScale;
+                        : previousDeformedPos + AxisAngle(0.5f * (torsionDeg + previousTorsion), collectiveAxis) * (centerRadial - previousPos);
+                    previousPos = centerRadial;
+                    previousDeformedPos = deformedPos;
+                    previousTorsion = torsionDeg;
 
                     float jagOffset = 0f, seamJag = 0f;
                     float spanU = Mathf.Lerp(0.02f, 0.69f, tt);
@@ -951,7 +949,7 @@ namespace ROPlanesPlus
                         // offset, giving a jagged break. The seam vertex reuses the first
                         // vertex's offset, so the tip closes.
                         if (rnd != null && i == usedSpan && damageSweep > 0f)
-                            jagOffset = n < segs ? yPropR * damageSweep * ((float)rnd.NextDouble() * 2f - 1f) : seamJag;
+                            jagOffset = n < segs ? propR * damageSweep * ((float)rnd.NextDouble() * 2f - 1f) : seamJag;
                         if (n == 0) seamJag = jagOffset;
                         Vector3 p = deformedPos + torsion * (secPt + rollAxis * jagOffset);
 
@@ -978,7 +976,7 @@ namespace ROPlanesPlus
 
                 // Tip cap: fans from the tip centre; damaged tips use the ring centroid
                 // and face away from the second-from-tip station.
-                Vector3 tipCenter = new Vector3(st * yPropR - propXRadial * rootOrbitRadius, rootFromHub, ctW * yPropR - propZRadial * rootOrbitRadius);
+                Vector3 tipCenter = new Vector3(st * propR - chordX * tipSweep, rootFromHub, ctW * propR - chordZ * tipSweep);
                 Vector3 tipNormal = new Vector3(st, 0f, ctW);
                 if (damaged)
                 {
@@ -1000,8 +998,7 @@ namespace ROPlanesPlus
                 int tipRs = bladesMb.verts.Count;
                 for (int n = 0; n <= segs; n++)
                 {
-                    Vector3 vert = bladesMb.verts[pid[usedSpan, n]];
-                    bladesMb.AddVertex(vert, new Vector2(0.68f, 0.9f), tipNormal);
+                    bladesMb.AddVertex(bladesMb.verts[pid[usedSpan, n]], new Vector2(0.68f, 0.9f), tipNormal);
                 }
 
                 for (int n = 0; n < segs; n++)
@@ -1015,15 +1012,15 @@ namespace ROPlanesPlus
                 // The two disc faces are separated by ±12 mm around the blade plane, and each
                 // centre is raised another 4 mm, which makes the faces very shallow cones.
                 float yPos = yHub + 0.012f * yFace;
-                Vector3 boxN = new Vector3(0f, yFace, 0f);
-                int c = discMb.AddVertex(new Vector3(0f, yPos + 0.004f * yFace, 0f), new Vector2(0.5f, 0.5f), boxN);
+                Vector3 faceN = new Vector3(0f, yFace, 0f);
+                int c = discMb.AddVertex(new Vector3(0f, yPos + 0.004f * yFace, 0f), new Vector2(0.5f, 0.5f), faceN);
                 int rs = discMb.verts.Count;
                 for (int n = 0; n <= discSegs; n++)
                 {
                     float angle = (float)n / discSegs * Mathf.PI * 2f;
                     float sa = Mathf.Sin(angle);
                     float ca = -Mathf.Cos(angle);
-                    discMb.AddVertex(new Vector3(yPropR * sa, yPos, yPropR * ca), new Vector2(0.5f + 0.49f * sa, 0.5f + 0.49f * ca), boxN);
+                    discMb.AddVertex(new Vector3(propR * sa, yPos, propR * ca), new Vector2(0.5f + 0.49f * sa, 0.5f + 0.49f * ca), faceN);
                 }
 
                 for (int n = 0; n < discSegs; n++)
