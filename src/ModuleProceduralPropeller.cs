@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using KSP.UI.Screens;
 using UnityEngine;
 
 namespace ROPlanesPlus
@@ -297,7 +296,7 @@ namespace ROPlanesPlus
         private float _exhaustGlow;
         private bool _wasFlameout;
         private EngineStartSequence _seq;
-        private bool _seedRPM;
+        private bool _seedRPMPending;
         private float _compPhase;
         private float _telemetryTimer;
         private bool _appliedFeather;
@@ -316,7 +315,7 @@ namespace ROPlanesPlus
         // Wind noise only comes from the vessel's first propeller part, so
         // several engines don't stack their wind on top of each other.
         // Timer for re-evaluating that decision.
-        private float _windOwnerCheck;
+        private float _windOwnerCheckTimer;
 
         // cached wind owner decision, time-boxed
         private bool _windOwner;
@@ -406,18 +405,18 @@ namespace ROPlanesPlus
                 // The implied boost is power / (5.2e-6 * RPM * displacement), rounded to half an
                 // inHg within the aspiration's range.
                 float freezeRpm = Mathf.Clamp(maxEngineRPM, 1800f, 3400f);
-                float freezeNeed = shaftPowerHP /
+                float impliedBoost = shaftPowerHP /
                     (5.2e-06f * freezeRpm
                      * (float)freezePreset.displacement);
-                float freezeLo, freezeHi;
+                float boostMin, boostMax;
                 PropellerPhysicsEngine.BoostRange(freezeAsp,
-                    out freezeLo, out freezeHi);
-                boostInHg = Mathf.Round(Mathf.Clamp(freezeNeed,
-                    freezeLo, freezeHi) * 2f) / 2f;
+                    out boostMin, out boostMax);
+                boostInHg = Mathf.Round(Mathf.Clamp(impliedBoost,
+                    boostMin, boostMax) * 2f) / 2f;
             }
             cylinderLitres = Mathf.Clamp(
                 PropellerPhysicsEngine.LitresFromPower(this, shaftPowerHP),
-                0.8f, 5f);
+                PropellerPhysicsEngine.MinCylinderLitres, PropellerPhysicsEngine.MaxCylinderLitres);
         }
 
         /// <summary>Power arrived in the editor: keep the implied cylinder
@@ -432,7 +431,7 @@ namespace ROPlanesPlus
             }
             cylinderLitres = Mathf.Clamp(
                 PropellerPhysicsEngine.LitresFromPower(this, hp),
-                0.8f, 5f);
+                PropellerPhysicsEngine.MinCylinderLitres, PropellerPhysicsEngine.MaxCylinderLitres);
             // The power is recomputed from the clamped litres, so an out-of-range request lands on
             // the nearest achievable power.
             shaftPowerHP = PropellerPhysicsEngine.PowerFromLitres(this, cylinderLitres);
@@ -527,17 +526,17 @@ namespace ROPlanesPlus
             if (boostInHg > 0f)
                 boostInHg = PropellerPhysicsEngine.EffectiveBoostInHg(this);
             FreezeDisplacement();
-            float eLiters = Mathf.Clamp(cylinderLitres, 0.8f, 5f);
+            float litres = Mathf.Clamp(cylinderLitres, PropellerPhysicsEngine.MinCylinderLitres, PropellerPhysicsEngine.MaxCylinderLitres);
             maxEngineRPM = Mathf.Min(maxEngineRPM,
-                PropellerPhysicsEngine.PistonSpeedLimitRPM(eLiters));
-            float ePower = PropellerPhysicsEngine.PowerFromLitres(this, eLiters);
-            if (ePower > 6000f)
-                eLiters = PropellerPhysicsEngine.LitresFromPower(this, 6000f);
-            else if (ePower < 100f)
-                eLiters = PropellerPhysicsEngine.LitresFromPower(this, 100f);
+                PropellerPhysicsEngine.PistonSpeedLimitRPM(litres));
+            float power = PropellerPhysicsEngine.PowerFromLitres(this, litres);
+            if (power > PropellerPhysicsEngine.MaxPistonHP)
+                litres = PropellerPhysicsEngine.LitresFromPower(this, PropellerPhysicsEngine.MaxPistonHP);
+            else if (power < 100f)
+                litres = PropellerPhysicsEngine.LitresFromPower(this, 100f);
             // The litres are rounded to two decimals first, and the power is recomputed from them
             // so the two fields agree.
-            cylinderLitres = Mathf.Round(eLiters * 100f) / 100f;
+            cylinderLitres = Mathf.Round(litres * 100f) / 100f;
             shaftPowerHP = Mathf.Round(PropellerPhysicsEngine.PowerFromLitres(this, cylinderLitres));
         }
 
@@ -594,7 +593,7 @@ namespace ROPlanesPlus
             }
         }
 
-        public static bool TurbopropAllowed => PropellerPresets.IsTechAvailable("matureSupersonic");
+        public static bool TurbopropAllowed => PropellerPresets.IsTechAvailable(PropellerPresets.TurbopropTech);
 
         #endregion
 
@@ -647,7 +646,7 @@ namespace ROPlanesPlus
                 if (_fixedWasRunning)
                 {
                     _seq.SetRunning(0f);
-                    _seedRPM = true;
+                    _seedRPMPending = true;
                     return;
                 }
                 // An engine starting cold on the ground has warmth 0; in the air it starts partly
@@ -1218,9 +1217,9 @@ namespace ROPlanesPlus
             // Runs once, after loading a running engine in flight. A prop the solver reports below
             // idle is bumped to 95% of max RPM if the throttle is open and the prop is not
             // feathered, otherwise to idle, so the engine does not have to spool up from rest.
-            if (_seedRPM)
+            if (_seedRPMPending)
             {
-                _seedRPM = false;
+                _seedRPMPending = false;
                 if (_live.propRPM < _seq.IdlePropRPM)
                 {
                     float throttle = vessel != null ? vessel.ctrlState.mainThrottle : 0f;
@@ -1293,7 +1292,7 @@ namespace ROPlanesPlus
             // 1,491,400 W / 125.7 rad/s, about 11.9 kN*m.
             float torqueKNm = Mathf.Min(hp * 745.7f / omega * 0.001f, 80f);
             // The reaction torque acts against the spin direction about the shaft axis.
-            part.AddTorque((Vector3d)(-SpinSign * torqueKNm * part.transform.up));
+            part.AddTorque(-SpinSign * torqueKNm * part.transform.up);
         }
 
         /// <summary>
@@ -1672,10 +1671,10 @@ namespace ROPlanesPlus
         /// </summary>
         private bool IsWindOwner()
         {
-            _windOwnerCheck -= Time.deltaTime;
-            if (_windOwnerCheck > 0f)
+            _windOwnerCheckTimer -= Time.deltaTime;
+            if (_windOwnerCheckTimer > 0f)
                 return _windOwner;
-            _windOwnerCheck = 1f;
+            _windOwnerCheckTimer = 1f;
             _windOwner = false;
             if (vessel == null || vessel != FlightGlobals.ActiveVessel || vessel.parts == null)
                 return false;
