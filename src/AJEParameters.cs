@@ -35,7 +35,7 @@ namespace ROPlanesPlus
         public double wastegateMP;
         public string propName;
         /// <summary>
-        /// propDiam has no counterpart field in the presets shown; presets carry propDiameter
+        /// propDiam has no counterpart field in PropellerPreset; presets carry propDiameter
         /// instead.
         /// </summary>
         public double propDiam;

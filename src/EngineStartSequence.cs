@@ -87,8 +87,8 @@ namespace ROPlanesPlus
             }
             else
             {
-                bool inline6 = m.architectureIndex == 1;
-                float idleRef = inline6 ? 620f : 700f;
+                bool isInline = m.architectureIndex == 1;
+                float idleRef = isInline ? 620f : 700f;
                 float crankRef = Mathf.Lerp(190f, 110f, sizeK);
                 // Idle and crank references are crankshaft speeds, converted to propeller RPM
                 // through the gear ratio.
@@ -114,7 +114,7 @@ namespace ROPlanesPlus
 
         /// <summary>Spin-down rate while the engine is off; turbines coast far longer than pistons.</summary>
         public float OffDecel(float propRPM) => Turboprop ? 4f + 0.035f * propRPM : 45f + 0.35f * propRPM;
-        float R(float a, float b) => a + (float)_rng.NextDouble() * (b - a);
+        float RandomRange(float a, float b) => a + (float)_rng.NextDouble() * (b - a);
 
         /// <param name="dt">seconds this frame</param>
         /// <param name="ignition">switch/cross-feed state from the caller</param>
@@ -182,8 +182,8 @@ namespace ROPlanesPlus
             if (Turboprop)
             {
                 CoreN = Mathf.Max(CoreN, Mathf.Clamp01(liveRPM / MaxPropRPM));
-                _crankHold = _crankTime * R(0.9f, 1.15f);
-                _catchDur = _catchTime * R(0.9f, 1.1f);
+                _crankHold = _crankTime * RandomRange(0.9f, 1.15f);
+                _catchDur = _catchTime * RandomRange(0.9f, 1.1f);
                 _lightN = 0.13f; // light-off point
                 // A rotor still above 25% N1 skips cranking and lights from that speed.
                 if (CoreN >= 0.25f) // warm HP rotor: straight to lightoff
@@ -197,12 +197,12 @@ namespace ROPlanesPlus
             else
             {
                 float coldF = Mathf.Lerp(0.55f, 1.25f, cold);
-                _crankHold = _crankTime * R(0.75f, 1.3f) * coldF;
-                _catchDur = _catchTime * R(0.85f, 1.25f) * Mathf.Lerp(0.7f, 1.15f, cold);
+                _crankHold = _crankTime * RandomRange(0.75f, 1.3f) * coldF;
+                _catchDur = _catchTime * RandomRange(0.85f, 1.25f) * Mathf.Lerp(0.7f, 1.15f, cold);
                 // Cold engines stumble more often: 15% chance when hot, 45% when fully cold, at
                 // 30–60% of the catch.
-                _stumbleAt = R(0f, 1f) < 0.15f + 0.3f * cold ? R(0.3f, 0.6f) : -1f;
-                _nextCough = R(0.05f, 0.25f);
+                _stumbleAt = RandomRange(0f, 1f) < 0.15f + 0.3f * cold ? RandomRange(0.3f, 0.6f) : -1f;
+                _nextCough = RandomRange(0.05f, 0.25f);
                 Firing = 0f;
                 _windmillRPM = 0f;
                 // From 1.8× cranking speed a piston skips cranking and goes straight to catching.
@@ -249,10 +249,10 @@ namespace ROPlanesPlus
                 if (_nextCough <= 0f)
                 {
                     _events |= EvCough;
-                    SeqPropRPM += CrankPropRPM * R(0.25f, 0.6f) * (1f - Firing);
+                    SeqPropRPM += CrankPropRPM * RandomRange(0.25f, 0.6f) * (1f - Firing);
                     // The cough interval shrinks from 0.45 s to 0.08 s as firing rises, each with
                     // ±40% jitter.
-                    _nextCough = Mathf.Lerp(0.45f, 0.08f, Firing) * R(0.6f, 1.4f);
+                    _nextCough = Mathf.Lerp(0.45f, 0.08f, Firing) * RandomRange(0.6f, 1.4f);
                 }
             }
             if (!_caught && Firing > 0.55f) { _caught = true; _events |= EvCatch; }
@@ -334,10 +334,10 @@ namespace ROPlanesPlus
             float load = Mathf.Clamp01(liveRPM / MaxPropRPM);
             // Rough while cold at low load, and briefly right after the engine settles.
             float coldMis = Mathf.Pow(cold, 1.5f);
-            float headwind = Mathf.Clamp01(1f - PhaseTime / 6f);
+            float settling = Mathf.Clamp01(1f - PhaseTime / 6f);
             // Cold roughness fades with load; the settling term adds 0.5 at entry to Running and
             // is gone after 6 s.
-            Roughness = Mathf.Clamp01(0.7f * coldMis * (1f - 0.8f * load) + 0.5f * headwind);
+            Roughness = Mathf.Clamp01(0.7f * coldMis * (1f - 0.8f * load) + 0.5f * settling);
 
             // Occasional one-shot misfire callout, more likely the rougher the engine runs.
             if (Roughness > 0.08f && (float)_rng.NextDouble() < 1.4f * Roughness * dt)

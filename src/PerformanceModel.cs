@@ -63,18 +63,18 @@ namespace ROPlanesPlus
         {
             if (a == null) return 0f;
             float sigma = Sigma(altM);
-            float rated0 = mult * (float)a.power;
+            float ratedHP = mult * (float)a.power;
             // Turboprops have no rated altitude and lapse with sigma^0.75; at 6 km (sigma about
             // 0.54) that leaves about 63% of rated power.
-            if (turboprop) return rated0 * Mathf.Pow(sigma, 0.75f);
-            if (a.turbo) return StagePower(rated0, (float)Math.Max(0.0, a.rated0), altM, sigma);
+            if (turboprop) return ratedHP * Mathf.Pow(sigma, 0.75f);
+            if (a.turbo) return StagePower(ratedHP, (float)Math.Max(0.0, a.rated0), altM, sigma);
             // With no boost figure the engine is treated as naturally aspirated and lapses from
             // sea level with sigma^1.1.
             if (a.boost0 <= 0.01)
-                return rated0 * Mathf.Pow(sigma, 1.1f);
-            float low = StagePower(rated0, (float)Math.Max(0.0, a.rated0), altM, sigma);
+                return ratedHP * Mathf.Pow(sigma, 1.1f);
+            float low = StagePower(ratedHP, (float)Math.Max(0.0, a.rated0), altM, sigma);
             if (a.rated1 > 0)
-                low = Mathf.Max(low, StagePower(rated0 - (float)a.cost1 * mult, (float)a.rated1, altM, sigma));
+                low = Mathf.Max(low, StagePower(ratedHP - (float)a.cost1 * mult, (float)a.rated1, altM, sigma));
             return low;
         }
 
@@ -111,8 +111,8 @@ namespace ROPlanesPlus
             float thrust = 0.5f * (low + high);
 
             // Compressibility: beyond tip Mach ~0.85 the blades shed thrust hard (transonic losses)
-            float n = Mathf.PI * propDiameter * maxPropRPM / 60f;
-            float matip = Mathf.Sqrt(n * n + V * V) / speedOfSound;
+            float tipSpeed = Mathf.PI * propDiameter * maxPropRPM / 60f;
+            float matip = Mathf.Sqrt(tipSpeed * tipSpeed + V * V) / speedOfSound;
             // Each 0.1 of tip Mach above 0.85 removes 16% of the thrust, and the factor never
             // drops below 0.35.
             if (matip > 0.85f) thrust *= Mathf.Max(0.35f, 1f - 1.6f * (matip - 0.85f));
@@ -144,8 +144,8 @@ namespace ROPlanesPlus
         public static float HelicalTipMach(float propDiameter, float maxPropRPM, float speedMS, float altM)
         {
             Atmosphere(altM, out float rho, out float a, out float s);
-            float n = Mathf.PI * propDiameter * maxPropRPM / 60f;
-            return Mathf.Sqrt(n * n + speedMS * speedMS) / a;
+            float tipSpeed = Mathf.PI * propDiameter * maxPropRPM / 60f;
+            return Mathf.Sqrt(tipSpeed * tipSpeed + speedMS * speedMS) / a;
         }
 
         /// <summary>Fuel burn from specific fuel consumption, shaft power and fuel density.</summary>

@@ -205,9 +205,9 @@ namespace ROPlanesPlus
                 float scale = cpr <= 5 ? 0.88f : (cpr <= 7 ? 0.96f : 1.0f);
                 return (0.24f + 6.3f * stroke) * scale;
             }
-            float qty = 2.9f * stroke + 0.5f * bore;
-            float V = (m.subStyleIndex == 2) ? 1.414f : 1.0f;
-            return V * qty + bore + 0.10f;
+            float bankSpan = 2.9f * stroke + 0.5f * bore;
+            float xScale = (m.subStyleIndex == 2) ? 1.414f : 1.0f;
+            return xScale * bankSpan + bore + 0.10f;
         }
 
         public static void AutoCowl(ModuleProceduralPropeller m, AJEParameters aje, int fit, out float dia, out float len)
@@ -257,30 +257,30 @@ namespace ROPlanesPlus
         public static float CustomMassTons(ModuleProceduralPropeller m, float hp, float propD, int totalBlades)
         {
             int arch = m.architectureIndex;
-            float kg;
+            float engineTons;
             if (arch == 2)
             {
-                kg = 0.020f + 0.000175f * hp;
+                engineTons = 0.020f + 0.000175f * hp;
             }
             else
             {
                 // Called without engine data, so cylinder size comes from stored litres or from
                 // power, never from preset displacement.
                 float litres = CylinderLitres(m, null) * CylinderCount(m);
-                kg = (arch == 0 ? 0.02f : 0.07f) + 0.018f * litres + 0.00012f * hp;
+                engineTons = (arch == 0 ? 0.02f : 0.07f) + 0.018f * litres + 0.00012f * hp;
             }
             if (arch != 2)
             {
                 AspirationType asp = (AspirationType)Mathf.Clamp(m.aspirationIndex, 0, 5);
-                if (asp == AspirationType.Turbosupercharged || asp == AspirationType.TurboCompound) kg += 0.030f * hp / 1000f;
-                else if (asp == AspirationType.TwoStageIntercooled) kg += 0.015f * hp / 1000f;
+                if (asp == AspirationType.Turbosupercharged || asp == AspirationType.TurboCompound) engineTons += 0.030f * hp / 1000f;
+                else if (asp == AspirationType.TwoStageIntercooled) engineTons += 0.015f * hp / 1000f;
             }
-            int cw = m.isContraRotating ? 2 : 1;
+            int hubCount = m.isContraRotating ? 2 : 1;
             // Blade mass scales with diameter to the power 2.4 and hub mass with diameter squared;
             // both are 0.04 t per blade or hub at 4 m.
-            float propMass = 0.040f * totalBlades * Mathf.Pow(propD / 4f, 2.4f) + 0.040f * cw * Mathf.Pow(propD / 4f, 2f);
+            float propMass = 0.040f * totalBlades * Mathf.Pow(propD / 4f, 2.4f) + 0.040f * hubCount * Mathf.Pow(propD / 4f, 2f);
             float gearbox = m.isContraRotating ? 0.060f * Mathf.Pow(hp / 2000f, 0.7f) : 0f;
-            return kg + propMass + gearbox;
+            return engineTons + propMass + gearbox;
         }
 
         public static void GetPowerLimits(ModuleProceduralPropeller m, out float minHP, out float maxHP, out string reason)
@@ -295,7 +295,7 @@ namespace ROPlanesPlus
             }
             int cyl = CylinderCount(m);
             AspirationType asp = (AspirationType)Mathf.Clamp(m.aspirationIndex, 0, 5);
-            float surrogateBoost = EffectiveBoostInHg(m);
+            float boost = EffectiveBoostInHg(m);
             float rpm = Mathf.Clamp(m.maxEngineRPM, 1800f, 3400f);
             minHP = Mathf.Max(100f, PowerFromLitres(m, MinCylinderLitres));
             maxHP = Mathf.Min(MaxPistonHP, PowerFromLitres(m, MaxCylinderLitres));
@@ -304,17 +304,17 @@ namespace ROPlanesPlus
             minHP = Mathf.Min(minHP, maxHP * 0.5f);
             reason = string.Format("{0} cylinders of {1:F1}-{2:F1} L at {3:N0} rpm, {4}",
                 cyl, MinCylinderLitres, MaxCylinderLitres, rpm,
-                asp == AspirationType.NaturallyAspirated ? "no supercharger" : string.Format("{0:F0} inHg boost", surrogateBoost));
+                asp == AspirationType.NaturallyAspirated ? "no supercharger" : string.Format("{0:F0} inHg boost", boost));
         }
 
         public static float OptimalPropDiameter(float shaftHP, int totalBlades)
         {
             // Allowed disc loading grows with blade count, so more blades give a smaller optimal
             // diameter.
-            float tspu = 120.0f * Mathf.Pow(Mathf.Max(2, totalBlades) / 4f, 0.7f);
-            float disk = shaftHP * 0.7457f / tspu;
+            float discLoadingKW = 120.0f * Mathf.Pow(Mathf.Max(2, totalBlades) / 4f, 0.7f);
+            float discArea = shaftHP * 0.7457f / discLoadingKW;
             // Diameter of a disc with that area, limited to 1.2-6.2 m.
-            return Mathf.Clamp(Mathf.Sqrt(4.0f * disk / Mathf.PI), 1.2f, 6.2f);
+            return Mathf.Clamp(Mathf.Sqrt(4.0f * discArea / Mathf.PI), 1.2f, 6.2f);
         }
 
         public static PropellerPerformanceMetrics Evaluate(ModuleProceduralPropeller m)
@@ -427,11 +427,11 @@ namespace ROPlanesPlus
                 fuel = "LiquidFuel";
             res.fuelResourceName = fuel;
 
-            float cowlVol = 0.7853982f * m.cowlDiameter * m.cowlDiameter;
+            float cowlArea = 0.7853982f * m.cowlDiameter * m.cowlDiameter;
             // Usable tank volume: circle area x length, times a fill fraction and a litres factor;
             // the larger nacelle type holds more.
-            if (m.nacelleIndex == 2) res.integratedFuelLiters = Mathf.Round(cowlVol * m.cowlLength * 0.55f * 500f);
-            else if (m.nacelleIndex == 1) res.integratedFuelLiters = Mathf.Round(cowlVol * m.cowlLength * 0.25f * 350f);
+            if (m.nacelleIndex == 2) res.integratedFuelLiters = Mathf.Round(cowlArea * m.cowlLength * 0.55f * 500f);
+            else if (m.nacelleIndex == 1) res.integratedFuelLiters = Mathf.Round(cowlArea * m.cowlLength * 0.25f * 350f);
             else res.integratedFuelLiters = 0f;
 
             return res;
@@ -483,10 +483,10 @@ namespace ROPlanesPlus
             // boost at or below the default adds nothing.
             p.bsfc *= 1.0 + 0.004 * Math.Max(0.0, boost - DefaultBoostInHg(asp));
 
-            bool contraIn = (m.architectureIndex == 1);
+            bool isInline = (m.architectureIndex == 1);
             p.ramAir = 0.5;
-            p.exhaustThrust = contraIn ? 1.0 : 0.3;
-            p.meredithEffect = contraIn ? 0.010 : 0.004;
+            p.exhaustThrust = isInline ? 1.0 : 0.3;
+            p.meredithEffect = isInline ? 0.010 : 0.004;
             p.coolerEffic = 0.30; p.coolerMin = 20.0;
             // Lets the wastegate hold the chosen boost; the naturally aspirated case below
             // overrides this with sea-level pressure.
@@ -591,12 +591,12 @@ namespace ROPlanesPlus
 
             float f = Mathf.Max(0.5f, metrics.staticThrustKn);
             // Fuel mass flow in kg/s: the bsfc in kg/J times shaft power in watts.
-            float fuelW = (float)metrics.aje.bsfc * metrics.shaftPowerHP * HPToWatts;
+            float fuelKgPerSec = (float)metrics.aje.bsfc * metrics.shaftPowerHP * HPToWatts;
             // Isp is thrust over weight flow of fuel; clamping to 2000-40000 s keeps the engine
             // usable when thrust or fuel flow come out near zero.
-            float isp = Mathf.Clamp(f * 1000f / (G0 * Mathf.Max(0.001f, fuelW)), 2000f, 40000f);
-            FloatCurve iC = new FloatCurve(); iC.Add(0f, isp); iC.Add(1f, isp);
-            eng.atmosphereCurve = iC;
+            float isp = Mathf.Clamp(f * 1000f / (G0 * Mathf.Max(0.001f, fuelKgPerSec)), 2000f, 40000f);
+            FloatCurve ispCurve = new FloatCurve(); ispCurve.Add(0f, isp); ispCurve.Add(1f, isp);
+            eng.atmosphereCurve = ispCurve;
             eng.maxThrust = f; eng.minThrust = 0f;
             // With Isp fixed on both curve ends, the stock engine burns exactly the fuel that
             // gives thrust f at that Isp, at any altitude.
@@ -663,27 +663,27 @@ namespace ROPlanesPlus
             }
 
             if (PartResourceLibrary.Instance.GetDefinition(fuelName) == null) return;
-            double neu = System.Math.Round(liters, 1);
+            double newAmount = System.Math.Round(liters, 1);
 
             if (cur == null)
             {
                 ConfigNode node = new ConfigNode("RESOURCE");
                 node.AddValue("name", fuelName);
-                node.AddValue("amount", neu.ToString("F1"));
-                node.AddValue("maxAmount", neu.ToString("F1"));
+                node.AddValue("amount", newAmount.ToString("F1"));
+                node.AddValue("maxAmount", newAmount.ToString("F1"));
                 part.AddResource(node);
                 return;
             }
 
             // Changes of half a litre or less are ignored, so rounding noise does not resize the
             // tank on every update.
-            if (System.Math.Abs(cur.maxAmount - neu) > 0.5)
+            if (System.Math.Abs(cur.maxAmount - newAmount) > 0.5)
             {
                 // A tank at least 98% full stays full after a resize; in the editor it is always
                 // refilled, and contents never exceed the new maximum.
                 bool wasFull = cur.amount >= cur.maxAmount * 0.98;
-                cur.maxAmount = neu;
-                if (HighLogic.LoadedSceneIsEditor || wasFull || cur.amount > neu) cur.amount = neu;
+                cur.maxAmount = newAmount;
+                if (HighLogic.LoadedSceneIsEditor || wasFull || cur.amount > newAmount) cur.amount = newAmount;
             }
         }
 
