@@ -4,7 +4,7 @@ using UnityEngine;
 namespace ROPlanesPlus
 {
     // Procedural particle effects for the piston engine: exhaust flames,
-    // smoke, cooling pufft, start backfires, and prop-strike sparks.
+    // smoke, cooling puffs, start backfires, and prop-strike sparks.
     public class EngineEffects
     {
         static Texture2D _softTex;
@@ -248,8 +248,8 @@ namespace ROPlanesPlus
             {
                 // The recorded points belong to the right side. The left port gets the mirror
                 // across x, so (0.2, 0.1, -0.3) becomes (-0.2, 0.1, -0.3).
-                Vector3 pr = new Vector3(-pts[i].x, pts[i].y, pts[i].z);
-                _flames.Add(MakeFlame(_portL, InPortSpace(_portL, pr)));
+                Vector3 mirrored = new Vector3(-pts[i].x, pts[i].y, pts[i].z);
+                _flames.Add(MakeFlame(_portL, InPortSpace(_portL, mirrored)));
                 _flames.Add(MakeFlame(_portR, InPortSpace(_portR, pts[i])));
             }
         }
@@ -422,7 +422,7 @@ namespace ROPlanesPlus
             bool on = running && !packed;
             // The square root softens thin air. For example, a pressure of 0.25 gives 0.5, and
             // values above 1 clamp to 1.
-            float f = Mathf.Sqrt(Mathf.Clamp01(pressure));
+            float airFactor = Mathf.Sqrt(Mathf.Clamp01(pressure));
             // At half power with WEP: (50 + 110) * 1.4 = 224 per second per flame. With the engine
             // off or packed, the rate is 0.
             float flameRate = on ? (50f + 220f * powerFrac) * (wep ? 1.4f : 1f) : 0f;
@@ -443,7 +443,7 @@ namespace ROPlanesPlus
             float cruiseThin = 1f - 0.6f * Mathf.Clamp01(airspeed / 120f);
             float smoke = 0f;
             if (on)
-                smoke = _turboprop ? (2f + 6f * powerFrac) * f : (4f + 14f * powerFrac) * (1f + extra) * cruiseThin * f;
+                smoke = _turboprop ? (2f + 6f * powerFrac) * airFactor : (4f + 14f * powerFrac) * (1f + extra) * cruiseThin * airFactor;
             SetRate(_smokeL, smoke);
             SetRate(_smokeR, smoke);
             // Turboprop smoke is 70% of piston size. The size is reapplied every tick because

@@ -200,9 +200,9 @@ namespace ROPlanesPlus
                 bool aligned = l.alignDivisions > 0;
                 // Aligned layers try at most 64 of the N grid offsets; free layers draw 24 random
                 // candidates and keep the best.
-                int n0 = aligned ? Mathf.Min(l.alignDivisions, 64) : 24;
+                int tries = aligned ? Mathf.Min(l.alignDivisions, 64) : 24;
                 float best = -1f;
-                for (int i = 0; i < n0; i++)
+                for (int i = 0; i < tries; i++)
                 {
                     // Aligned candidates sit on the 1/N grid relative to the first peer only; with
                     // N = 1 the candidate always equals that peer's position, so the copies run in
@@ -297,22 +297,22 @@ namespace ROPlanesPlus
 
         public void OnSequenceEvents(int ev)
         {
-            if ((ev & 1) != 0)
+            if ((ev & EngineStartSequence.EvStarterEngage) != 0)
                 PlayShot(engageClip, 0.75f, Random.Range(0.95f, 1.05f));
-            if ((ev & 2) != 0)
+            if ((ev & EngineStartSequence.EvCough) != 0)
                 PlayShot(coughClip, Random.Range(0.65f, 1.0f), Random.Range(0.85f, 1.15f));
-            if ((ev & 8) != 0)
+            if ((ev & EngineStartSequence.EvLightOff) != 0)
                 PlayShot(lightClip, 0.9f, Random.Range(0.95f, 1.05f));
-            if ((ev & 16) != 0)
+            if ((ev & EngineStartSequence.EvMisfire) != 0)
                 PlayShot(popClip, Random.Range(0.3f, 0.6f), Random.Range(0.9f, 1.2f));
-            if ((ev & 32) != 0 && !turboprop)
+            if ((ev & EngineStartSequence.EvShutdown) != 0 && !turboprop)
             {
                 // Shutdown pops are queued as 1 to 3 pops and played from Tick by
                 // TickShutdownPops, the first one after 0.05 to 0.15 s.
                 shutdownPops = Random.Range(1, 4);
                 shutdownTimer = Random.Range(0.05f, 0.15f);
             }
-            if ((ev & 64) != 0)
+            if ((ev & EngineStartSequence.EvPropStopped) != 0)
                 PlayShot(stopClip, 0.7f, Random.Range(0.9f, 1.1f));
         }
 
@@ -476,7 +476,7 @@ namespace ROPlanesPlus
             if (root == null || paused || dt <= 0f) return;
 
             bool driverView = false, muted = false;
-            float cosA = 0.3f, dist = 12f, doppler = 1f;
+            float cosA = 0.3f, dist = 12f, targetDoppler = 1f;
             if (!preview)
             {
                 // Loops go silent only under high time warp; physics warp keeps playing.
@@ -484,26 +484,26 @@ namespace ROPlanesPlus
                 driverView = CameraManager.Instance != null && (
                     CameraManager.Instance.currentCameraMode == CameraManager.CameraMode.IVA ||
                     CameraManager.Instance.currentCameraMode == CameraManager.CameraMode.Internal);
-                Geometry(out cosA, out dist, out doppler);
+                Geometry(out cosA, out dist, out targetDoppler);
             }
             // One-pole smoothing with a 0.15 s time constant; with dt = 0.02 about 12.5% of the
             // gap closes each frame, so Doppler steps from frame-to-frame velocity changes do not
             // click.
-            this.doppler += (doppler - this.doppler) * (1f - Mathf.Exp(-dt / 0.15f));
+            this.doppler += (targetDoppler - this.doppler) * (1f - Mathf.Exp(-dt / 0.15f));
             // Clamped at zero because cosA from a dot product can stray slightly past ±1 and a
             // negative square root would give NaN.
             float sinA = Mathf.Sqrt(Mathf.Max(0f, 1f - cosA * cosA));
             // off-axis listening: side and rear positions hear more, forward is the quietest angle
-            float onAxis = 0.62f + 0.38f * sinA + 0.15f * Mathf.Max(0f, -cosA);      // prop
-            float onAxisNoise = 0.72f + 0.22f * sinA + 0.22f * Mathf.Max(0f, -cosA); // piston exhaust
-            float noiseSurround = 0.55f + 0.55f * Mathf.Max(0f, cosA);              // blower and turbine whine
-            float propDir = 0.6f + 0.5f * Mathf.Max(0f, -cosA);                     // turbine roar
+            float wProp = 0.62f + 0.38f * sinA + 0.15f * Mathf.Max(0f, -cosA); // prop
+            float wExh = 0.72f + 0.22f * sinA + 0.22f * Mathf.Max(0f, -cosA);  // piston exhaust
+            float wFront = 0.55f + 0.55f * Mathf.Max(0f, cosA);                // blower and turbine whine
+            float wRear = 0.6f + 0.5f * Mathf.Max(0f, -cosA);                  // turbine roar
             if (driverView)
             {
-                onAxis = 0.85f;
-                onAxisNoise = 1f;
-                noiseSurround = 0.7f;
-                propDir = 0.8f;
+                wProp = 0.85f;
+                wExh = 1f;
+                wFront = 0.7f;
+                wRear = 0.8f;
             }
 
             // Square root of the clamped pressure keeps thin air audible: at 0.25 pressure the
@@ -545,12 +545,12 @@ namespace ROPlanesPlus
 
             if (turboprop)
             {
-                TickTurbine(dt, s, noiseSurround, propDir);
+                TickTurbine(dt, s, wFront, wRear);
                 SilencePiston(dt);
             }
             else
             {
-                TickPiston(dt, s, onAxisNoise, noiseSurround);
+                TickPiston(dt, s, wExh, wFront);
                 SilenceTurbine(dt);
             }
 
@@ -558,7 +558,7 @@ namespace ROPlanesPlus
             Set(starter, Mathf.Pow(Mathf.Clamp01(s.starter), 0.6f) * 0.42f,
                 (0.3f + 0.75f * s.starter) * this.doppler, 22000f, dt, 1f, 8f);
 
-            TickProp(dt, s, onAxis);
+            TickProp(dt, s, wProp);
             TickShutdownPops(dt);
 
             // keep the muffling of playing one-shots current
@@ -575,13 +575,13 @@ namespace ROPlanesPlus
             float crankHz = rpm * cylinders / refCylinders;
 
             // crossfade idle -> mid -> high by firing frequency
-            float hi = Smooth(950f, 1350f, crankHz);
-            float odd = Smooth(1950f, 2350f, crankHz);
+            float idleToMid = Smooth(950f, 1350f, crankHz);
+            float midToHigh = Smooth(1950f, 2350f, crankHz);
             // Equal-power crossfade: the squared gains of idle, mid and high always sum to 1, so
             // the total level stays even through the transitions.
-            float aIdle = Mathf.Cos(hi * HalfPi);
-            float aMid = Mathf.Sin(hi * HalfPi) * Mathf.Cos(odd * HalfPi);
-            float aMidOff = Mathf.Sin(hi * HalfPi) * Mathf.Sin(odd * HalfPi);
+            float aIdle = Mathf.Cos(idleToMid * HalfPi);
+            float aMid = Mathf.Sin(idleToMid * HalfPi) * Mathf.Cos(midToHigh * HalfPi);
+            float aHigh = Mathf.Sin(idleToMid * HalfPi) * Mathf.Sin(midToHigh * HalfPi);
 
             float relR = Mathf.Clamp01(rpm / maxEngineRPM);
 
@@ -601,23 +601,23 @@ namespace ROPlanesPlus
                         * (s.wep ? 1.12f : 1f) * (1f + driftGain) * wExh;
             float bright = Mathf.Lerp(5000f, 22000f,
                 Mathf.Clamp01(0.3f + 0.7f * load + (s.wep ? 0.1f : 0f)));
-            float pitchRpm = (1f + 0.025f * s.roughness * wobble + driftPitch) * doppler;
+            float pitchMul = (1f + 0.025f * s.roughness * wobble + driftPitch) * doppler;
             // A misfire dip scales the engine loops instantly through instantMul, bypassing the
             // volume ramp, so the drop is audible as a short stutter.
             float noDip = 1f - dip;
 
-            Set(eIdle, gen * aIdle, crankHz / IdleRef * pitchRpm, bright, dt, noDip);
-            Set(eMid, gen * aMid * gBody, crankHz / MidRef * pitchRpm, bright, dt, noDip);
-            Set(eMidOff, gen * aMid * gAir, crankHz / MidRef * pitchRpm, 22000f, dt, noDip);
-            Set(eHigh, gen * aMidOff * gBody, crankHz / HighRef * pitchRpm, bright, dt, noDip);
-            Set(eHighOff, gen * aMidOff * gAir, crankHz / HighRef * pitchRpm, 22000f, dt, noDip);
+            Set(eIdle, gen * aIdle, crankHz / IdleRef * pitchMul, bright, dt, noDip);
+            Set(eMid, gen * aMid * gBody, crankHz / MidRef * pitchMul, bright, dt, noDip);
+            Set(eMidOff, gen * aMid * gAir, crankHz / MidRef * pitchMul, 22000f, dt, noDip);
+            Set(eHigh, gen * aHigh * gBody, crankHz / HighRef * pitchMul, bright, dt, noDip);
+            Set(eHighOff, gen * aHigh * gAir, crankHz / HighRef * pitchMul, 22000f, dt, noDip);
 
             // crank rattle while the starter is engaged, fading as the engine catches
-            float prob = s.starterEngaged ? 0.85f * (1f - 0.8f * Mathf.Clamp01(s.firing)) : 0f;
+            float crankTarget = s.starterEngaged ? 0.85f * (1f - 0.8f * Mathf.Clamp01(s.firing)) : 0f;
             // A four-stroke fires each cylinder every second revolution, hence the half: 18
             // cylinders at 200 rpm give 30 impulses per second.
             float cyclesPerSec = rpm * cylinders * 0.5f / 60f; // four-stroke firing impulses per second
-            Set(crank, prob, cyclesPerSec / CrankRefHz * doppler, 22000f, dt, 1f, 8f);
+            Set(crank, crankTarget, cyclesPerSec / CrankRefHz * doppler, 22000f, dt, 1f, 8f);
 
             float superTarget = supercharged
                 ? s.boost * firingQ * (0.25f + 0.75f * load) * 0.3f * wFront : 0f;
@@ -657,9 +657,8 @@ namespace ROPlanesPlus
             Set(tRoar, roarTarget, (0.7f + 0.35f * coreN) * doppler,
                    Mathf.Lerp(6000f, 22000f, 0.35f + 0.65f * load), dt, 1f, 8f);
 
-            // The igniter fades at the CrankRefHz rate of 20 per second, reaching full volume in
-            // about 0.02 s.
-            Set(igniter, s.igniters ? 0.45f : 0f, 1f, 22000f, dt, 1f, CrankRefHz);
+            // The igniter fades at a rate of 20 per second, reaching full volume in about 0.02 s.
+            Set(igniter, s.igniters ? 0.45f : 0f, 1f, 22000f, dt, 1f, 20f);
         }
 
         void TickProp(float dt, EngineSoundInput s, float wProp)
@@ -668,13 +667,13 @@ namespace ROPlanesPlus
             float bpf = bladesTotal * Mathf.Max(0f, s.propRPM) / 60f;
             float mach = s.tipMach;
             // noise grows with tip Mach
-            float N = Mathf.Pow(Mathf.Clamp01((mach - 0.12f) / 0.55f), 1.4f);
+            float machNoise = Mathf.Pow(Mathf.Clamp01((mach - 0.12f) / 0.55f), 1.4f);
             float g = s.feathered ? 0.08f : (0.3f + 0.7f * load) * (s.reversed ? 1.3f : 1f);
             float pitch = Mathf.Clamp(bpf / PropRefBPF, 0.25f, 3f) * doppler;
             float turbGain = turboprop ? 0.8f : 0.5f;
 
             // main prop tone at blade-passing frequency, louder for a turboprop
-            Set(pMain, N * g * 0.8f * turbGain * wProp * (1f + driftProp), pitch, 22000f, dt, 1f, 5f);
+            Set(pMain, machNoise * g * 0.8f * turbGain * wProp * (1f + driftProp), pitch, 22000f, dt, 1f, 5f);
 
             // rasp as the tips approach Mach 1
             float supersonic = Smooth(0.8f, 1.02f, mach);
@@ -804,8 +803,8 @@ namespace ROPlanesPlus
             // A listener inside the root leaves the defaults in place, avoiding a division by near
             // zero.
             if (dist < 0.01f) return;
-            Vector3 hit = toL / dist;
-            cosA = Vector3.Dot(part.transform.up, hit);
+            Vector3 dirToL = toL / dist;
+            cosA = Vector3.Dot(part.transform.up, dirToL);
 
             // velocity-based Doppler factor toward the listener; a camera on the engine's own vessel
             // keeps the dry pitch
@@ -814,7 +813,7 @@ namespace ROPlanesPlus
             if (ev != null && av != null && ev != av)
             {
                 Vector3 dv = (Vector3)(ev.obt_velocity - av.obt_velocity);
-                float along = Vector3.Dot(dv, hit);
+                float along = Vector3.Dot(dv, dirToL);
                 // Closing speed is clamped to at most 280 m/s by the 60 floor, so the factor
                 // cannot blow up near Mach 1; 100 m/s closing gives 340/240 ≈ 1.42. The final
                 // clamp keeps it between 0.6 and 1.6.
