@@ -4,7 +4,6 @@
 // game itself is not here.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using ROPlanesPlus;
 using ROPlanesPlusExample;
 using Xunit;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Experience;
-using ROPlanesPlus;
 using ROPlanesPlusExample;
 using UnityEngine;
 using Xunit;

@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using ROPlanesPlus;
 using ROPlanesPlusExample;
 using UnityEngine;
 using Xunit;

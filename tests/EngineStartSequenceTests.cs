@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ROPlanesPlus;
 using ROPlanesPlusExample;
 using UnityEngine;
 using Xunit;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ROPlanesPlus;
 using ROPlanesPlusExample;
 using UnityEngine;
 using Xunit;

@@ -1,5 +1,4 @@
 using System.Linq;
-using ROPlanesPlus;
 using ROPlanesPlusExample;
 using UnityEngine;
 using Xunit;
